@@ -1,0 +1,8 @@
+namespace FenlaTra.Core;
+
+/// <summary>Local read-only antivirus provider facts.</summary>
+public sealed record AntivirusProvider(
+    string Name,
+    AntivirusState State,
+    bool? SignaturesCurrent,
+    string? ReportedTimestamp);

@@ -1,0 +1,24 @@
+using System.IO;using System.Security.Cryptography;using System.Text;using System.Text.Json;using System.Text.Json.Serialization;
+namespace FenlaTra.Windows;
+/// <summary>
+/// Https allows only port 443, with no user info and no fragment. A manifest URL and an authority
+/// come together, and the feed host must be among 1 to 8 listed hosts. Production accepts only
+/// STABLE, and the key must import as RSA of at least 2048 bits.
+/// </summary>
+public sealed record DistributionSettings(int Schema,string Product,string Environment,string? HubBaseUrl,bool ActivationEnabled,string? ManifestUrl,UpdateAuthority? Authority,string OfflinePolicy){public static DistributionSettings Disabled=>new(1,"FENLATRA","UNPROVISIONED",null,false,null,null,"NO_OFFLINE_GRANT");public Uri? HubUri=>HubBaseUrl is null?null:new(HubBaseUrl);public Uri? FeedUri=>ManifestUrl is null?null:new(ManifestUrl);public DistributionSettings Validate(){static bool Https(string? value)=>Uri.TryCreate(value,UriKind.Absolute,out var u)&&u.Scheme=="https"&&u.Port==443&&u.UserInfo.Length==0&&u.Fragment.Length==0;if(Schema!=1||Product!="FENLATRA"||Environment is not("UNPROVISIONED" or "STAGING" or "PRODUCTION")||OfflinePolicy!="NO_OFFLINE_GRANT")throw new IOException("DISTRIBUTION_CONFIGURATION_REFUSED");if(Environment=="UNPROVISIONED"&&(ActivationEnabled||HubBaseUrl is not null||ManifestUrl is not null||Authority is not null))throw new IOException("UNPROVISIONED_CONFIGURATION_REFUSED");if(HubBaseUrl is not null&&(!Https(HubBaseUrl)||HubUri!.AbsolutePath!="/"||HubUri.Query.Length!=0))throw new IOException("HUB_ENDPOINT_REFUSED");if(ActivationEnabled&&HubBaseUrl is null)throw new IOException("HUB_ENDPOINT_REQUIRED");if((ManifestUrl is null)!=(Authority is null))throw new IOException("UPDATE_AUTHORITY_REQUIRED");if(Authority is not null&&(!Https(ManifestUrl)||Authority.Hosts is null||Authority.Hosts.Count is<1 or>8||!Authority.Hosts.Contains(FeedUri!.IdnHost,StringComparer.OrdinalIgnoreCase)||string.IsNullOrWhiteSpace(Authority.KeyId)||Authority.KeyId.Length>128||Authority.PublicKeyPem is null||Authority.PublicKeyPem.Length>16384||Authority.PublicKeyPem.Contains("PRIVATE",StringComparison.Ordinal)||Authority.Channel is not("STABLE" or "CANDIDATE")||Environment=="PRODUCTION"&&Authority.Channel!="STABLE"))throw new IOException("UPDATE_AUTHORITY_REFUSED");if(Authority is not null)try{using var rsa=RSA.Create();rsa.ImportFromPem(Authority.PublicKeyPem);if(rsa.KeySize<2048)throw new IOException("UPDATE_KEY_TOO_SMALL");}catch(ArgumentException ex){throw new IOException("UPDATE_KEY_INVALID",ex);}return this;}}
+/// <summary>
+/// A missing file means distribution is disabled. A present file must match exactly one receipt
+/// entry by the SHA-256 of its UTF-8 text, compared as uppercase hex.
+/// </summary>
+public static class DistributionConfiguration{public const string FileName="distribution.json";public static DistributionSettings LoadInstalled()=>Load(AppContext.BaseDirectory);public static DistributionSettings Load(string root){var path=Path.Combine(root,FileName);if(!File.Exists(path))return DistributionSettings.Disabled;var raw=ShieldStorageLocations.ReadVerifiedText(path,32768);using var installation=JsonDocument.Parse(ShieldStorageLocations.ReadVerifiedText(Path.Combine(root,".fenlatra-installation"),8*1024*1024));if(installation.RootElement.GetProperty("product_code").GetString()!="FENLATRA")throw new IOException("INSTALLATION_PRODUCT_REFUSED");var entries=installation.RootElement.GetProperty("files").EnumerateArray().Where(x=>x.GetProperty("path").GetString()==FileName).ToArray();if(entries.Length!=1||Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(raw)))!=entries[0].GetProperty("sha256").GetString())throw new IOException("DISTRIBUTION_RECEIPT_MISMATCH");return Parse(raw);}
+/// <summary>
+/// Duplicate names are refused on the parsed tree first, because deserialization would keep only
+/// one of the values.
+/// </summary>
+public static DistributionSettings Parse(string raw){using var parsed=JsonDocument.Parse(raw,new JsonDocumentOptions{MaxDepth=8});RejectDuplicates(parsed.RootElement);return(JsonSerializer.Deserialize<DistributionSettings>(raw)??throw new IOException("DISTRIBUTION_CONFIGURATION_EMPTY")).Validate();}
+/// <summary>
+/// Names compare ordinally, so keys that differ only in case are distinct; nested objects and
+/// arrays are checked too.
+/// </summary>
+internal static void RejectDuplicates(JsonElement value){if(value.ValueKind==JsonValueKind.Object){var keys=new HashSet<string>(StringComparer.Ordinal);foreach(var p in value.EnumerateObject()){if(!keys.Add(p.Name))throw new IOException("DUPLICATE_CONFIGURATION_FIELD");RejectDuplicates(p.Value);}}else if(value.ValueKind==JsonValueKind.Array)foreach(var nested in value.EnumerateArray())RejectDuplicates(nested);}}
+public sealed record HubLicenseContract(string Product,string LicenseStatus,string Type,int MaximumPCs);
