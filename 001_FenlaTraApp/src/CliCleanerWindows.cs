@@ -60,7 +60,7 @@ public partial class CleanerGuideWindow : Window
         this.guide = guide; InitializeComponent();
         Heading.Text = LocalText.Display(guide.Heading, false); Steps.Text = LocalText.Display(guide.Steps, false);
         Warning.Text = LocalText.Display(guide.Warning, false); Protected.Text = LocalText.Display(guide.Protected, false);
-        CopyAddress.Visibility = guide.Kind == BrowserCleanupKind.PickFiles ? Visibility.Visible : Visibility.Collapsed;
+        CopyAddress.Visibility = guide.Kind == BrowserCleanupKind.Cache ? Visibility.Visible : Visibility.Collapsed;
     }
     private void CopyProfileClick(object sender, RoutedEventArgs e) => Copy(guide.Profile.ProfilePath);
     private void CopyAddressClick(object sender, RoutedEventArgs e) => Copy(BrowserGuidance.CacheSettingsAddress(guide.Profile.Browser));

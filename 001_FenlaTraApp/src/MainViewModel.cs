@@ -99,7 +99,7 @@ public sealed class MainViewModel : Observable
     /// <summary>
     /// A missing CPU value without a failed state means no sampling interval has elapsed yet.
     /// </summary>
-    public string AppCpuText => appCost?.Value?.CpuPercent is { } value ? $"{value:0.00} %" : appCost?.State == Availability.Failed ? "Indisponible" : "Intervalle en attente";
+    public string AppCpuText => appCost?.Value?.CpuPercent is { } value ? $"{value:0.00} %" : appCost?.State == Availability.Unavailable ? "Indisponible" : "Intervalle en attente";
     public string AppMemoryText => appCost?.Value is { } value ? $"{MetricMath.Size((ulong)value.WorkingSetBytes)} résidents · {MetricMath.Size((ulong)value.PrivateBytes)} privés" : "Mémoire propre indisponible";
     /// <summary>
     /// App cost counts as stale after 20 seconds; processes after 2 minutes, startup after 5,
@@ -119,14 +119,14 @@ public sealed class MainViewModel : Observable
     public string ProcessorDetail => diagnostics?.Windows.Value?.CpuName ?? "Modèle CPU non renseigné";
     public string SecurityTitle => security?.Summary(DateTimeOffset.UtcNow) ?? "État de sécurité en cours de lecture";
     public string ProviderNames => security?.Providers.Value is { Count: > 0 } providers ? string.Join(" · ", providers.Select(p => p.Name)) : "Fournisseur non confirmé";
-    public string ProviderStateSummary => security is null ? "Lecture des fournisseurs en cours…" : (security.Providers.Value is not { Count: > 0 } providers ? security.Providers.State == Availability.Ok ? "Aucun fournisseur déclaré" : "Fournisseurs non confirmés · information indisponible ou partielle" : string.Join("\n", providers.Select(p => $"{p.Name} · {SecurityLabels.State(p.State)}")));
+    public string ProviderStateSummary => security is null ? "Lecture des fournisseurs en cours…" : (security.Providers.Value is not { Count: > 0 } providers ? security.Providers.State == Availability.Available ? "Aucun fournisseur déclaré" : "Fournisseurs non confirmés · information indisponible ou partielle" : string.Join("\n", providers.Select(p => $"{p.Name} · {SecurityLabels.State(p.State)}")));
     public string SecurityDetail => security?.Providers.Detail ?? "Lecture des interfaces Windows officielles…";
     public string SecurityFreshness => security is not null ? $"{MetricMath.StateLabel(security.Providers.EffectiveState(DateTimeOffset.UtcNow, TimeSpan.FromSeconds(90)))} · contrôle à {security.CompletedAt.ToLocalTime():HH:mm:ss}" : "Aucune mesure disponible";
     /// <summary>
     /// Stale CPU takes precedence. Otherwise, all four sources must be Ok for the status to read
     /// complete.
     /// </summary>
-    public string DataStatus => diagnostics is not null ? diagnostics.Cpu.EffectiveState(DateTimeOffset.UtcNow, TimeSpan.FromSeconds(15)) is Availability.Stale ? "Certaines mesures sont périmées" : new[] { diagnostics.Windows.State, diagnostics.Cpu.State, diagnostics.Memory.State, diagnostics.Volumes.State }.All(state => state == Availability.Ok) ? "Diagnostics de base disponibles" : "Diagnostics partiels · consulter les sources" : "En attente des données";
+    public string DataStatus => diagnostics is not null ? diagnostics.Cpu.EffectiveState(DateTimeOffset.UtcNow, TimeSpan.FromSeconds(15)) is Availability.Stale ? "Certaines mesures sont périmées" : new[] { diagnostics.Windows.State, diagnostics.Cpu.State, diagnostics.Memory.State, diagnostics.Volumes.State }.All(state => state == Availability.Available) ? "Diagnostics de base disponibles" : "Diagnostics partiels · consulter les sources" : "En attente des données";
     public string DiagnosticSources => diagnostics is null ? "Aucune mesure disponible." : $"CPU : {diagnostics.Cpu.Source}\nRAM : {diagnostics.Memory.Source}\nStockage : {diagnostics.Volumes.Source}\nSystème : {diagnostics.Windows.Source}";
 
     public void Navigate(string page)
@@ -243,14 +243,14 @@ public sealed class MainViewModel : Observable
         // volume root.
         var systemRoot = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
         var systemVolume = snapshot.Volumes.Value?.FirstOrDefault(v => string.Equals(v.Root, systemRoot, StringComparison.OrdinalIgnoreCase));
-        storage.Add(new("ESPACE LIBRE · SYSTÈME", systemVolume is { State: Availability.Ok } sv ? MetricMath.Size((ulong)sv.FreeBytes) : "—", systemVolume is { State: Availability.Ok } current ? $"{current.Root} · capacité {MetricMath.Size((ulong)current.TotalBytes)} · {current.UsedPercent:0.0} % occupés" : "Volume système non lisible", systemVolume?.UsedPercent, systemVolume?.State ?? Availability.Unavailable, snapshot.Volumes.MeasuredAt, snapshot.Volumes.Source, TimeSpan.FromSeconds(20)));
+        storage.Add(new("ESPACE LIBRE · SYSTÈME", systemVolume is { State: Availability.Available } sv ? MetricMath.Size((ulong)sv.FreeBytes) : "—", systemVolume is { State: Availability.Available } current ? $"{current.Root} · capacité {MetricMath.Size((ulong)current.TotalBytes)} · {current.UsedPercent:0.0} % occupés" : "Volume système non lisible", systemVolume?.UsedPercent, systemVolume?.State ?? Availability.Unavailable, snapshot.Volumes.MeasuredAt, snapshot.Volumes.Source, TimeSpan.FromSeconds(20)));
         var currentVolumes = (snapshot.Volumes.Value ?? []).Select(x => x.Root).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Volumes seen before but missing from this reading keep their tile, marked unavailable,
         // instead of disappearing. Entries are never removed from knownVolumes. This must run
         // before the current volumes overwrite their entries below.
         foreach (var root in knownVolumes.Keys.ToArray()) if (!currentVolumes.Contains(root)) knownVolumes[root] = knownVolumes[root] with { State = Availability.Unavailable, Detail = "Volume précédemment observé, actuellement absent ou inaccessible ; capacité non affichée." };
         foreach (var volume in snapshot.Volumes.Value ?? []) knownVolumes[volume.Root] = volume;
-        foreach (var volume in knownVolumes.Values) storage.Add(new(volume.Root + (string.IsNullOrWhiteSpace(volume.Label) ? "" : " · " + volume.Label), "", volume.State == Availability.Ok ? $"{MetricMath.Size((ulong)(volume.TotalBytes - volume.FreeBytes))} utilisés · {MetricMath.Size((ulong)volume.FreeBytes)} libres / {MetricMath.Size((ulong)volume.TotalBytes)} · {volume.UsedPercent:0.0} % occupés" : volume.Detail ?? "Volume indisponible", volume.UsedPercent, volume.State, snapshot.Volumes.MeasuredAt, snapshot.Volumes.Source, TimeSpan.FromSeconds(20)));
+        foreach (var volume in knownVolumes.Values) storage.Add(new(volume.Root + (string.IsNullOrWhiteSpace(volume.Label) ? "" : " · " + volume.Label), "", volume.State == Availability.Available ? $"{MetricMath.Size((ulong)(volume.TotalBytes - volume.FreeBytes))} utilisés · {MetricMath.Size((ulong)volume.FreeBytes)} libres / {MetricMath.Size((ulong)volume.TotalBytes)} · {volume.UsedPercent:0.0} % occupés" : volume.Detail ?? "Volume indisponible", volume.UsedPercent, volume.State, snapshot.Volumes.MeasuredAt, snapshot.Volumes.Source, TimeSpan.FromSeconds(20)));
         SynchronizeTiles(Metrics, next); SynchronizeTiles(Volumes, storage);
     }
     /// <summary>

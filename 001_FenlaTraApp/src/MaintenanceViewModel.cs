@@ -73,7 +73,7 @@ public sealed class MaintenanceViewModel : Observable
         }
     }
     public string Summary => Result is not null
-        ? $"{(Result.Canceled ? "ANALYSE INTERROMPUE" : Result.Modules.All(x => x.State is ModuleState.Unavailable or ModuleState.NotRun) ? "ANALYSE ÉCHOUÉE" : Result.Modules.Any(x => x.State != ModuleState.Complete) ? "ANALYSE TERMINÉE — CERTAINS CONTRÔLES LIMITÉS" : "ANALYSE TERMINÉE")} · {Result.Seconds:0.00} s · relance facultative"
+        ? $"{(Result.Canceled ? "ANALYSE INTERROMPUE" : Result.Modules.All(x => x.State is ModuleState.Unavailable or ModuleState.NotStarted) ? "ANALYSE ÉCHOUÉE" : Result.Modules.Any(x => x.State != ModuleState.Complete) ? "ANALYSE TERMINÉE — CERTAINS CONTRÔLES LIMITÉS" : "ANALYSE TERMINÉE")} · {Result.Seconds:0.00} s · relance facultative"
         : phase == "Erreur" ? "ANALYSE ÉCHOUÉE" : IsBusy ? "Les résultats confirmés apparaissent au fil des étapes." : "Un diagnostic Windows borné, sans suppression.";
     public string SummaryCounts => Result is not null
         ? string.Join(" · ", Result.Modules.Select(x => x.CountKnown ? $"{x.Elements:N0} {x.Unit}" : $"{x.Module} : nombre inconnu"))
@@ -171,10 +171,10 @@ public sealed class MaintenanceViewModel : Observable
         operation = p.Operation; counts = $"{p.Processed}/{p.Total} éléments traités";
         // Using lastSequence + 1 guarantees AddEvent accepts this synthetic event.
         var e = new MaintenanceEvent(lastSequence + 1, DateTimeOffset.UtcNow, p.Module, p.Operation,
-            p.Processed, IsControlled ? "opérations factices" : "éléments", true, ActivityKind.Cleaned, AppStrings.MaintenanceEventDetail);
+            p.Processed, IsControlled ? "opérations factices" : "éléments", true, ActivityKind.Count, AppStrings.MaintenanceEventDetail);
         AddEvent(e);
         LiveModules.Single(x => x.Module == p.Module).Accept(
-            new(p.Module, p.Operation, p.Processed, IsControlled ? "opérations factices" : "éléments", 0) { Event = e with { Kind = ActivityKind.Operation } });
+            new(p.Module, p.Operation, p.Processed, IsControlled ? "opérations factices" : "éléments", 0) { Event = e with { Kind = ActivityKind.Started } });
         Changed();
     }
 
@@ -216,7 +216,7 @@ public sealed class MaintenanceViewModel : Observable
                 // Cleaned events only hold the latest count in pendingCount and are shown on the
                 // next tick. Any other progress first flushes the pending count, so displayed
                 // order still follows arrival order.
-                if (p.Event is { Kind: ActivityKind.Cleaned })
+                if (p.Event is { Kind: ActivityKind.Count })
                 {
                     pendingCount = p;
                     return;
@@ -235,7 +235,7 @@ public sealed class MaintenanceViewModel : Observable
             // session, so only one family is ever offered.
             AddControlledChoices(); await AddRealChoicesAsync();
             // Modules that never ran are not counted as finished stages.
-            owner.AcceptMaintenance(Result); RefreshDashboard(); FinishedModules = Result.Modules.Count(x => x.State != ModuleState.NotRun);
+            owner.AcceptMaintenance(Result); RefreshDashboard(); FinishedModules = Result.Modules.Count(x => x.State != ModuleState.NotStarted);
             phase = Result.Canceled ? "Annulé" : Result.Modules.Any(x => x.State != ModuleState.Complete) ? "Partiel" : "Terminé";
             final = "Aucune action exécutée."; module = "BILAN DISPONIBLE"; operation = Summary;
             counts = SummaryCounts; Append(new { kind = "diagnostic", Result.Id, Result.At, Result.Canceled, Result.Seconds, Modules = Result.Modules.Select(x => new { x.Module, x.State, x.Elements, x.Unit }), Result.Events });
@@ -283,7 +283,7 @@ public sealed class MaintenanceViewModel : Observable
         // index 5 goes. With no Cleaned row, index 0 goes.
         if (LiveFeed.Count > 160)
         {
-            var index = LiveFeed.ToList().FindIndex(x => x.Event.Kind == ActivityKind.Cleaned);
+            var index = LiveFeed.ToList().FindIndex(x => x.Event.Kind == ActivityKind.Count);
             LiveFeed.RemoveAt(index >= 0 ? index : 0);
         }
         // Recent events are kept newest first, at most three.
@@ -301,7 +301,7 @@ public sealed class MaintenanceViewModel : Observable
         // Free memory is derived as total minus used. For example, 16 GB total with 10 GB used
         // shows 6 GB free.
         Dashboard.Add(new("RAM", source?.Memory.Value is { } m ? $"{m.UsedPercent:0.0} %" : "Inconnue", source?.Memory.Value is { } m1 ? $"{MetricMath.Size(m1.UsedBytes)} / {MetricMath.Size(m1.TotalBytes)} · {MetricMath.Size(m1.TotalBytes - m1.UsedBytes)} libres" : "Relevé indisponible"));
-        Dashboard.Add(new("STORAGE", source?.Volumes.Value is { } v ? $"{v.Count} volumes" : "Inconnu", string.Join("\n", (source?.Volumes.Value ?? []).Select(x => x.State == Availability.Confirmed ? $"{x.Root} {x.Label} · {x.UsedPercent:0.0} %" : x.Root + " indisponible")), string.Join("\n", (source?.Volumes.Value ?? []).Select(x => x.State == Availability.Confirmed ? $"{x.Root} {x.Label} · {MetricMath.Size((ulong)(x.TotalBytes - x.FreeBytes))} utilisés / {MetricMath.Size((ulong)x.TotalBytes)} · {MetricMath.Size((ulong)x.FreeBytes)} libres · {x.UsedPercent:0.0} %" : x.Root + " indisponible"))));
+        Dashboard.Add(new("STORAGE", source?.Volumes.Value is { } v ? $"{v.Count} volumes" : "Inconnu", string.Join("\n", (source?.Volumes.Value ?? []).Select(x => x.State == Availability.Available ? $"{x.Root} {x.Label} · {x.UsedPercent:0.0} %" : x.Root + " indisponible")), string.Join("\n", (source?.Volumes.Value ?? []).Select(x => x.State == Availability.Available ? $"{x.Root} {x.Label} · {MetricMath.Size((ulong)(x.TotalBytes - x.FreeBytes))} utilisés / {MetricMath.Size((ulong)x.TotalBytes)} · {MetricMath.Size((ulong)x.FreeBytes)} libres · {x.UsedPercent:0.0} %" : x.Root + " indisponible"))));
         Dashboard.Add(new("HEALTH", source?.Windows.Value?.Name ?? "Inconnu", source?.Windows.Value is { } w ? $"{w.Version} · état des sources dans le bilan. SMART / température inconnus." : "Sources Windows indisponibles."));
     }
 
@@ -472,7 +472,7 @@ public sealed class MaintenanceViewModel : Observable
 
     private void StartRealModule(string name, string detail)
     {
-        var e = new MaintenanceEvent(lastSequence + 1, DateTimeOffset.UtcNow, name, detail, 0, "éléments", true, ActivityKind.Operation, AppStrings.MaintenanceEventDetail);
+        var e = new MaintenanceEvent(lastSequence + 1, DateTimeOffset.UtcNow, name, detail, 0, "éléments", true, ActivityKind.Started, AppStrings.MaintenanceEventDetail);
         AddEvent(e);
         LiveModules.Single(x => x.Module == name).Accept(new(name, detail, 0, "éléments", 0) { Event = e });
     }
@@ -535,7 +535,7 @@ public sealed class MaintenanceViewModel : Observable
                     : row.Module == "OPTIMIZER" && (plan.Startup is not null || plan.Restore.Count > 0);
                 var count = row.Module == "CLEANER" ? files?.Results.Count ?? 0
                     : row.Module == "OPTIMIZER" ? optimized : 0;
-                row.Finish(new ModuleResult(row.Module, !active ? ModuleState.NotRun : token.IsCancellationRequested ? ModuleState.Canceled :
+                row.Finish(new ModuleResult(row.Module, !active ? ModuleState.NotStarted : token.IsCancellationRequested ? ModuleState.Canceled :
                     failed > 0 || ignored > 0 ? ModuleState.Partial : ModuleState.Complete,
                     DateTimeOffset.UtcNow, count, "éléments", active ? "Résultats natifs vérifiés" : "Aucune action dans ce manifeste", [], [], [], [])
                 { CountKnown = active });
@@ -655,7 +655,7 @@ public sealed class MaintenanceViewModel : Observable
                     : row.Module == "OPTIMIZER" ? result.Startup?.Changed ?? 0 : 0;
                 var active = row.Module == "CLEANER" ? plan.Cleaner is not null
                     : row.Module == "OPTIMIZER" && plan.Startup is not null;
-                row.Finish(new ModuleResult(row.Module, !active ? ModuleState.NotRun : result.Canceled ? ModuleState.Canceled :
+                row.Finish(new ModuleResult(row.Module, !active ? ModuleState.NotStarted : result.Canceled ? ModuleState.Canceled :
                     result.Failed > 0 || result.Skipped > 0 ? ModuleState.Partial : ModuleState.Complete,
                     DateTimeOffset.UtcNow, count, "opérations factices", active ? "Résultat factice confirmé" : "Sans action dans ce manifeste", [], [], [], [])
                 { CountKnown = active });

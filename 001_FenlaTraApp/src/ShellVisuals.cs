@@ -299,10 +299,10 @@ public sealed class ModuleActivityRow(string module, string icon) : Observable
         // Any other state reads "Erreur" when errors were reported and "Indisponible" otherwise.
         State = result.State switch
         {
-            ModuleState.Completed => "Terminé",
+            ModuleState.Complete => "Terminé",
             ModuleState.Partial => "Partiel",
-            ModuleState.Cancelled => "Annulé",
-            ModuleState.NotRun => "Non démarré",
+            ModuleState.Canceled => "Annulé",
+            ModuleState.NotStarted => "Non démarré",
             _ => result.Errors.Count > 0 ? "Erreur" : "Indisponible"
         };
         Operation = result.Summary;

@@ -23,10 +23,10 @@ public sealed class MetricTile:Observable
     public double Progress=>progress??0;
     public string Source{get;private set;}
     /// <summary>
-    /// Live or Cached data older than its lifetime is reported as Discontinuity. Read at 12:00:00
+    /// Available or Partial data older than its lifetime is reported as Stale. Read at 12:00:00
     /// with a 5 s lifetime, it turns stale after 12:00:05. Other states pass through unchanged.
     /// </summary>
-    public FenlaTra.Core.Availability State=>state is FenlaTra.Core.Availability.Live or FenlaTra.Core.Availability.Cached&&DateTimeOffset.UtcNow-at>lifetime?FenlaTra.Core.Availability.Discontinuity:state;
+    public FenlaTra.Core.Availability State=>state is FenlaTra.Core.Availability.Available or FenlaTra.Core.Availability.Partial&&DateTimeOffset.UtcNow-at>lifetime?FenlaTra.Core.Availability.Stale:state;
     public string StateText=>$"{MetricMath.StateLabel(State)} · {at.ToLocalTime():HH:mm:ss}";
     public void UpdateFrom(MetricTile next)
     {

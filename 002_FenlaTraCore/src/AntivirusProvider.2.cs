@@ -1,8 +1,9 @@
 namespace FenlaTra.Core;
 
 /// <summary>Fournisseur antivirus normalisé depuis Windows Security Center.</summary>
-public sealed record AntivirusProvider(
-    string DisplayName,
-    AntivirusState State,
-    bool? RealTimeProtection,
-    DateTimeOffset? SampleTime);
+public sealed partial record AntivirusProvider
+{
+    public string DisplayName => Name;
+    public bool? RealTimeProtection { get; init; }
+    public DateTimeOffset? SampleTime { get; init; }
+}

@@ -1,7 +1,7 @@
 namespace FenlaTra.Core;
 
 /// <summary>Local read-only antivirus provider facts.</summary>
-public sealed record AntivirusProvider(
+public sealed partial record AntivirusProvider(
     string Name,
     AntivirusState State,
     bool? SignaturesCurrent,

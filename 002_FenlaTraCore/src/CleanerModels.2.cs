@@ -28,3 +28,9 @@ public sealed record LargeSpaceReport(DateTimeOffset At,string Root,int Files,lo
     /// <summary>Total file bytes read while confirming duplicates.</summary>
     public long ContentBytesRead { get; init; }
 }
+public sealed record FileTypeTotal(string Extension,int Files,long Bytes);
+/// <summary>
+/// Copies sharing one SHA-256 and one length; each copy keeps the identity it had when hashed.
+/// </summary>
+public sealed record DuplicateGroup(string Sha256,long BytesPerCopy,IReadOnlyList<DuplicateCopy> Copies);
+public sealed record DuplicateCopy(string Path,long Bytes,FileStamp Identity);

@@ -10,14 +10,17 @@ public enum CleanerCategory
     Cookies,
     RecycleBin,
     LargeFiles,
-    WindowsAdvanced
+    WindowsAdvanced,
+    BrowserBackups,
+    LegacyWindowsRestore
 }
 
 /// <summary>Type de données de navigateur à nettoyer.</summary>
 public enum BrowserCleanupKind
 {
     Cache,
-    Cookies
+    Cookies,
+    Network
 }
 
 /// <summary>
@@ -36,5 +39,7 @@ public enum CleanOutcome
     /// <summary>
     /// Kept apart from Failed and Canceled so that these three cases report differently.
     /// </summary>
-    Refused
+    Refused,
+    NotFound,
+    Changed
 }

@@ -34,7 +34,7 @@ log.Add(s?.Value is {Count:>0}?"Conseil facultatif : examiner les applications a
 log.AddRange(OptimizerInsights.Describe(d,p,s));
 // The module is Partial unless the diagnostics exist and both the process and startup reads are
 // Available.
-if(d is null||p?.State is not MeasurementState.Available||s?.State is not MeasurementState.Available)state=ModuleState.Partial;
+if(d is null||p?.State is not Availability.Available||s?.State is not Availability.Available)state=ModuleState.Partial;
 remarks.Add("Processus non accessibles et CPU non mesurés conservés comme inconnus.");actions.Add(new MaintenanceAction("startup-guide","Examiner le démarrage dans Windows","Guidage : ouvrir les paramètres officiels ; aucune modification par TRINITY.",s?.Value is not null,"Faible · guidage","Collecteur de démarrage"));}
 // Without a finished scan, the count falls back to the last progress value. The count stays known
 // if any progress arrived.
@@ -43,8 +43,8 @@ log.Add("Caches observés ≠ espace récupérable. Cookies et corbeille sépar�
 if(name=="STORAGE"){unit="volumes";known=d?.Volumes.Value is not null;
 Publish(name,"Exploitation du relevé des volumes déjà mesuré",0,unit,known,ActivityKind.Activity);
 // Root "C:\" gives "C:". A root without a drive letter is shown as "volume".
-foreach(var volume in d?.Volumes.Value??Array.Empty<VolumeData>()){token.ThrowIfCancellationRequested();count++;string letter=volume.Root.Length>=2&&char.IsLetter(volume.Root[0])&&volume.Root[1]==':'?volume.Root[..2]:"volume";Publish(name,$"Vérification du relevé {letter}",count,unit,true,ActivityKind.Count);log.Add(volume.State!=VolumeState.Available?$"{letter} indisponible":$"{letter} {volume.Label} · {MetricMath.Size((ulong)(volume.TotalBytes-volume.FreeBytes))} utilisés / {MetricMath.Size((ulong)volume.TotalBytes)} · {volume.UsedPercent:0.0} % occupés");}
-if(d?.Volumes.Value is null)state=ModuleState.Unavailable;else if(d.Volumes.State!=MeasurementState.Available)state=ModuleState.Partial;
+foreach(var volume in d?.Volumes.Value??Array.Empty<VolumeData>()){token.ThrowIfCancellationRequested();count++;string letter=volume.Root.Length>=2&&char.IsLetter(volume.Root[0])&&volume.Root[1]==':'?volume.Root[..2]:"volume";Publish(name,$"Vérification du relevé {letter}",count,unit,true,ActivityKind.Count);log.Add(volume.State!=Availability.Available?$"{letter} indisponible":$"{letter} {volume.Label} · {MetricMath.Size((ulong)(volume.TotalBytes-volume.FreeBytes))} utilisés / {MetricMath.Size((ulong)volume.TotalBytes)} · {volume.UsedPercent:0.0} % occupés");}
+if(d?.Volumes.Value is null)state=ModuleState.Unavailable;else if(d.Volumes.State!=Availability.Available)state=ModuleState.Partial;
 remarks.Add("Métadonnées déjà collectées, sans nouvelle lecture du contenu des disques. Types et doublons exacts : analyse séparée d'un dossier choisi, jamais de parcours automatique.");actions.Add(new MaintenanceAction("storage-guide","Consulter le stockage Windows","Guidage : ouvrir les paramètres officiels ; aucun nettoyage automatique.",d?.Windows.Value is not null,"Faible · guidage","Destination Windows fixe"));
 }
 // At most two sources are counted: Windows information gives 1, and hardware data adds 1.

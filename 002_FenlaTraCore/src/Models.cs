@@ -9,9 +9,9 @@ public sealed record Measurement<T>(
 {
     public Availability EffectiveState(DateTimeOffset now, TimeSpan maximumAge)
     {
-        // Only a present Available or Estimated value goes stale; age exactly equal to maximumAge
+        // Only a present Available or Partial value goes stale; age exactly equal to maximumAge
         // stays fresh.
-        if (Value is not null && State is Availability.Available or Availability.Estimated && now - MeasuredAt > maximumAge)
+        if (Value is not null && State is Availability.Available or Availability.Partial && now - MeasuredAt > maximumAge)
             return Availability.Stale;
         return State;
     }

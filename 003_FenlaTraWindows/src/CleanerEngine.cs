@@ -51,7 +51,7 @@ public sealed partial class CleanerEngine : ICleanerEngine
         // discovered profile on cache path, profile path and browser. A custom profile with no
         // such match stays informative.
         foreach (var profile in profiles) items.Add(new(CleanerCategory.BrowserCache, "Cache " + profile.Browser, profile.Display, profile.CachePath, BrowserGuidance.IsGuidableProfile(profile) && discovered.Any(x => CleanerFileSafety.Same(x.CachePath, profile.CachePath) && CleanerFileSafety.Same(x.ProfilePath, profile.ProfilePath) && x.Browser == profile.Browser), "BrowserCache"));
-        items.Add(new(CleanerCategory.ShaderCache, "Cache shaders Windows", "", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) is { } shaderBase ? Path.Combine(shaderBase, "D3DSCache") : "", true, "ShaderCache"));
+        items.Add(new(CleanerCategory.ApplicationCache, "Cache shaders Windows", "", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) is { } shaderBase ? Path.Combine(shaderBase, "D3DSCache") : "", true, "ShaderCache"));
         return new CleanerEngine(items, data, false) { browserProfiles = profiles };
     }
     public static CleanerEngine ForIsolatedTests(string fixtureDirectory, Action? afterPrepared = null)
@@ -83,7 +83,7 @@ public sealed partial class CleanerEngine : ICleanerEngine
         // Functional fixtures turn on deletion for browser caches and add the cookie and recycle
         // roots that the consent checks exercise.
         engine.roots = [.. engine.roots.Select(x => x.Category == CleanerCategory.BrowserCache ? x with { DeleteSupported = true } : x)];
-        engine.roots = [.. engine.roots, new Root(CleanerCategory.CookieStore, "Cookies factices", "Fixture", Path.Combine(path, "fixture-cookies"), true), new Root(CleanerCategory.RecycleBin, "Conteneur corbeille factice", "Fixture", Path.Combine(path, "fixture-recycle"), true)];
+        engine.roots = [.. engine.roots, new Root(CleanerCategory.Cookies, "Cookies factices", "Fixture", Path.Combine(path, "fixture-cookies"), true), new Root(CleanerCategory.RecycleBin, "Conteneur corbeille factice", "Fixture", Path.Combine(path, "fixture-recycle"), true)];
         return engine;
     }
     public static CleanerEngine ForNativeCacheTests(string fixture, BrowserProfileInfo profile)
@@ -100,7 +100,7 @@ public sealed partial class CleanerEngine : ICleanerEngine
         var root = CleanerFileSafety.Full(fixture);
         if (!CleanerFileSafety.Under(root, @"D:\SAUVEGARDE\FENLATRA\.data\cleaner-tests") || !File.Exists(Path.Combine(root, ".trinity-cleaner-fixture"))) throw new IOException("Jeu shader isolé marqué requis.");
         CleanerFileSafety.VerifyAncestors(Path.Combine(root, "__probe__"));
-        return new CleanerEngine([new Root(CleanerCategory.ShaderCache, "Cache shaders Windows", "", Path.Combine(root, "D3DSCache"), true, "ShaderCache")], root, true);
+        return new CleanerEngine([new Root(CleanerCategory.ApplicationCache, "Cache shaders Windows", "", Path.Combine(root, "D3DSCache"), true, "ShaderCache")], root, true);
     }
 
     public static CleanerEngine ForOwnedTemporaryTests(string data)
@@ -177,7 +177,7 @@ public sealed partial class CleanerEngine : ICleanerEngine
             // prefix of that root's category.
             var parent = roots.FirstOrDefault(x => CleanerFileSafety.Same(Path.GetDirectoryName(path), x.Path));
             if (parent is null) return "Périmètre factice non reconnu.";
-            var expected = parent.Category switch { CleanerCategory.BrowserCache => "cache-", CleanerCategory.CookieStore => "cookie-", CleanerCategory.RecycleBin => "recycled-", _ => "fixture-" };
+            var expected = parent.Category switch { CleanerCategory.BrowserCache => "cache-", CleanerCategory.Cookies => "cookie-", CleanerCategory.RecycleBin => "recycled-", _ => "fixture-" };
             if (!Path.GetFileName(path).StartsWith(expected, StringComparison.Ordinal)) return "Provenance factice non démontrée.";
         }
         // Files modified after the cutoff supplied by the caller are kept.
@@ -235,7 +235,7 @@ public sealed partial class CleanerEngine : ICleanerEngine
             var categories = plans[planId].Items.Select(x => x.Category);
             // Cookies and the recycle container each need their own consent on top of the general
             // one.
-            if (categories.Contains(CleanerCategory.CookieStore) && !cookieConsent) throw new InvalidOperationException("Consentement cookies distinct requis.");
+            if (categories.Contains(CleanerCategory.Cookies) && !cookieConsent) throw new InvalidOperationException("Consentement cookies distinct requis.");
             if (categories.Contains(CleanerCategory.RecycleBin) && !recycleConsent) throw new InvalidOperationException("Consentement vidage global distinct requis.");
             if (categories.Contains(CleanerCategory.RecycleBin))
             {
