@@ -1,5 +1,6 @@
 using FenlaTra.Core;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows.Threading;
 
 namespace FenlaTra.App;

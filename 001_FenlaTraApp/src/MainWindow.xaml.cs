@@ -104,7 +104,7 @@ public partial class MainWindow : Window
         if(viewModel.IsBusy||(viewModel.Cleaner?.IsBusy??true))return;
         try
         {
-            var proposal=await HubFreeTrial.PrepareResumeProposalAsync(viewModel.Cleaner!.Engine);
+            var proposal=await HubFreeTrial.PrepareResumeProposalAsync(viewModel.Cleaner!.Engine, CancellationToken.None);
             // With no proposal or no cleaning plan, only the trial notice is shown.
             if(proposal?.Cleaner is not{} plan)
             {

@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Windows.Threading;
 using FenlaTra.Core;
 using FenlaTra.Windows;
+using ActivityKind = FenlaTra.Core.ActivityKind;
 
 namespace FenlaTra.App;
 

@@ -24,7 +24,7 @@ internal sealed class SelectedRecycleWindow:Window {
   panel.Children.Add(new TextBlock{Text=LocalText.Display("Aperçu limité à 100 éléments Shell du volume C:. Seuls .tmp, .cache et .log admissibles sont proposés. Documents, photos, dossiers, sauvegardes et projets restent exclus. Les nouveaux éléments ne sont pas ajoutés à la sélection."),TextWrapping=TextWrapping.Wrap,Margin=new(0,12,0,12)});
   panel.Children.Add(new TextBlock{Text=LocalText.Get("TrialBeforeExecution"),TextWrapping=TextWrapping.Wrap,Margin=new(0,0,0,8)});panel.Children.Add(status);
   Content=new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};Loaded+=async(_,_)=>
-  {try{var targets=await cleaner.ReadAsync();foreach(RecycleTarget target in targets) {
+  {try{var targets=await cleaner.ReadAsync(CancellationToken.None);foreach(RecycleTarget target in targets) {
       CheckBox cb=new() {
        Content=LocalText.Display($"{target.Name} · {CleanerViewModel.Size(target.Identity.Length)}\n{target.OriginalFolder}"),
        IsChecked=false,Margin=new(0,8,0,8)};rows.Add(cb,target);panel.Children.Add(cb);cb.Checked+=(_,_)=>Update();cb.Unchecked+=(_,_)=>Update();
@@ -49,7 +49,7 @@ internal sealed class SelectedRecycleWindow:Window {
        // confirmation is recorded before any deletion starts.
        var approved=plan;Log(new { Event="RECYCLE_CONFIRMED",Time=DateTimeOffset.UtcNow,approved});
        // Skipped and Unavailable outcomes are both counted as skipped.
-       var run=(await HubFreeTrial.ExecuteRecycleAsync(cleaner,approved,true)).Run;var result=new RecycleSelectionResult(approved.Id,run.Results.Count(x=>x.Outcome==FenlaTra.Core.CleanOutcome.Deleted),run.Results.Count(x=>x.Outcome==FenlaTra.Core.CleanOutcome.Failed),run.Results.Count(x=>x.Outcome is FenlaTra.Core.CleanOutcome.Skipped or FenlaTra.Core.CleanOutcome.NotFound),run.DeletedLogicalBytes,run.Results.Select(x=>x.Detail).ToArray());Log(new { Event="RECYCLE_RESULT",Time=DateTimeOffset.UtcNow,result});status.Text=LocalText.Display($"{result.Deleted} éléments supprimés et vérifiés · {result.Failed} échecs · {result.Skipped} ignorés\n"+string.Join("\n",result.Details));
+       var run=(await HubFreeTrial.ExecuteRecycleAsync(cleaner,approved,true,CancellationToken.None)).Run;var result=new RecycleSelectionResult(approved.Id,run.Results.Count(x=>x.Outcome==FenlaTra.Core.CleanOutcome.Deleted),run.Results.Count(x=>x.Outcome==FenlaTra.Core.CleanOutcome.Failed),run.Results.Count(x=>x.Outcome is FenlaTra.Core.CleanOutcome.Skipped or FenlaTra.Core.CleanOutcome.NotFound),run.DeletedLogicalBytes,run.Results.Select(x=>x.Detail).ToArray());Log(new { Event="RECYCLE_RESULT",Time=DateTimeOffset.UtcNow,result});status.Text=LocalText.Display($"{result.Deleted} éléments supprimés et vérifiés · {result.Failed} échecs · {result.Skipped} ignorés\n"+string.Join("\n",result.Details));
   } catch(Exception exception)when(exception is IOException or InvalidOperationException or System.Runtime.InteropServices.COMException) {
    status.Text=LocalText.Display("Résultat non entièrement confirmé : "+exception.Message);
   } finally{plan=null;busy=false;Ready();}

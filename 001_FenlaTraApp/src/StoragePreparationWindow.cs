@@ -78,7 +78,7 @@ internal sealed class StoragePreparationWindow : Window
             proposal = null;
             try
             {
-                proposal = await StorageActionPreparation.PrepareAsync(report, rows.Where(x => x.Key.IsChecked == true).Select(x => x.Value).ToArray());
+                proposal = await StorageActionPreparation.PrepareAsync(report, rows.Where(x => x.Key.IsChecked == true).Select(x => x.Value).ToArray(), CancellationToken.None);
                 service.Prepare(proposal);
                 // The proposal is saved under its own Id next to the action store.
                 ShieldStorageLocations.WriteVerifiedText(Path.Combine(ShieldStorageLocations.DataRoot, "storage-proposals", $"{proposal.Id}.json"), JsonSerializer.Serialize(proposal, new JsonSerializerOptions { WriteIndented = true }));

@@ -312,9 +312,9 @@ public static class HubFreeTrial
         finally { Gate.Release(); }
     }
 }
-public sealed record TrialCleaningResult(CleanerRun Cleaner, string State);
+public sealed record TrialCleaningResult(CleanerRun Run, string TrialState);
 
 /// <summary>
-/// ShellCleaner can be set while Shell is null, when no surviving recycle entry matched.
+/// RecycleCleaner can be set while Recycle is null, when no surviving recycle entry matched.
 /// </summary>
-public sealed record TrialResumeProposal(CleanerPlan Cleaner, SelectedRecycleCleaner? ShellCleaner, RecycleSelection? Shell);
+public sealed record TrialResumeProposal(CleanerPlan Cleaner, SelectedRecycleCleaner? RecycleCleaner, RecycleSelection? Recycle);

@@ -28,7 +28,7 @@ public sealed class HubClient:IDisposable{
   // on return.
   using var document=JsonDocument.Parse(bounded.ToArray()); var root=document.RootElement; if(!root.TryGetProperty("success",out var success)||success.ValueKind!=JsonValueKind.True) throw new IOException("HUB_RESPONSE_REFUSED"); return root.Clone();
  }
- internal async Task<JsonElement> TrialAsync(object body,CancellationToken token){
+ internal async Task<JsonElement> TrialAsync(HubTrialRequest body,CancellationToken token){
   try{return await JsonAsync("POST","api/public/shield/trial",body,null,token);}catch(HttpRequestException exception){throw new IOException("TRIAL_NETWORK_UNAVAILABLE",exception);}
  }
  public async Task<HubLicenseState> VerifyAsync(string license,string fingerprint,CancellationToken token){

@@ -14,3 +14,8 @@ public sealed record StorageReviewReceipt(Guid Id, string Root, string ReviewRoo
 /// Moved, restored and failed files are counted separately, with details alongside.
 /// </summary>
 public sealed record StorageReviewOutcome(Guid Id, int Moved, int Restored, int Failed, IReadOnlyList<string> Details);
+/// <summary>
+/// One duplicate copy proposed for review, beside the copy that is kept; both identities and the
+/// shared hash are checked again before anything moves.
+/// </summary>
+public sealed record StorageCopyProposal(string SelectedPath, string KeptPath, long Bytes, string Sha256, FileStamp SelectedIdentity, FileStamp KeptIdentity);

@@ -1,0 +1,5 @@
+using System.Windows;
+namespace FenlaTra.App;
+
+// SKELETON: to be written for real.
+public sealed class HubAccountWindow : Window { }
