@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -41,6 +42,8 @@ public partial class MainWindow : Window
         {var b=(Button)FindName(name);bool active=Equals(b.Tag,viewModel.CurrentPage);
             b.Background=active?new SolidColorBrush(Color.FromRgb(24,52,65)):Brushes.Transparent;b.Foreground=(Brush)FindResource(active?"Cyan":"Text");
             b.BorderThickness=active?new Thickness(3,0,0,0):new Thickness(0);b.BorderBrush=(Brush)FindResource("Cyan");
+            // Each page panel is named after its button's tag; only the current one is shown.
+            ((UIElement)FindName(b.Tag+"Page")).Visibility=active?Visibility.Visible:Visibility.Collapsed;
         }
     }
     private async void RefreshClick(object sender,RoutedEventArgs e)
@@ -77,6 +80,28 @@ public partial class MainWindow : Window
         catch(Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             MessageBox.Show(this,LocalText.Display("Guide indisponible : "+ex.Message),LocalText.Display("FENLATRA"));
+        }
+    }
+    /// <summary>
+    /// The language is saved first; only then does this process start its successor, which waits
+    /// for this one to exit (App.OnStartup), and close. After a failed save or start this process
+    /// keeps running in its language and the buttons are usable again.
+    /// </summary>
+    private async void LanguageHeaderClick(object sender,RoutedEventArgs e)
+    {
+        var language=(string)((Button)sender).Tag;
+        if(languageChangeStarted||closingStarted||language==LocalText.Language)return;
+        try
+        {
+            await viewModel.SaveLanguageAsync(language);
+            languageChangeStarted=true;UpdateLanguageHeader();
+            Process.Start(Environment.ProcessPath??throw new InvalidOperationException("Chemin du programme inconnu."),["--language-restart",Environment.ProcessId.ToString()]);
+            Close();
+        }
+        catch(Exception ex) when (ex is InvalidOperationException or ArgumentException or IOException or UnauthorizedAccessException or Win32Exception)
+        {
+            languageChangeStarted=false;UpdateLanguageHeader();
+            MessageBox.Show(this,LocalText.Display("Changement de langue impossible : "+ex.Message),LocalText.Display("FENLATRA"));
         }
     }
     private void LanguageStateChanged(object? sender,PropertyChangedEventArgs e)
