@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Security.Cryptography;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -42,7 +44,9 @@ public sealed class HubAccountWindow : Window
         {
             busy = true; key.IsEnabled = false; Sync(); state.Text = LocalText.Display(pending);
             try { Show(await call()); }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or CryptographicException)
+            // The activation request itself lets network, timeout and reply-shape failures through.
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or CryptographicException
+                or HttpRequestException or OperationCanceledException or JsonException or KeyNotFoundException)
             { state.Text = LocalText.Display("Licence non vérifiée : " + error.Message); }
             finally { busy = false; key.IsEnabled = true; Sync(); }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -40,7 +41,7 @@ public sealed class LocalUpdateWindow : Window
                 ? "Aucune source de mise à jour signée n'est configurée pour cette installation. Rien ne sera téléchargé."
                 : $"Source signée : {settings.FeedUri.IdnHost} · canal {settings.Authority.Channel}");
         }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or KeyNotFoundException or InvalidOperationException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException or KeyNotFoundException or InvalidOperationException or CryptographicException)
         { status.Text = LocalText.Display("Configuration de distribution refusée : " + error.Message); }
         HttpClient client = SignedUpdates.CreateClient();
         VerifiedUpdate? update = null;
@@ -55,7 +56,7 @@ public sealed class LocalUpdateWindow : Window
         {
             busy = true; Sync();
             try { await step(); }
-            catch (Exception error) when (error is IOException or HttpRequestException or OperationCanceledException or UnauthorizedAccessException or InvalidOperationException or CryptographicException or JsonException or FormatException)
+            catch (Exception error) when (error is IOException or HttpRequestException or OperationCanceledException or UnauthorizedAccessException or InvalidOperationException or CryptographicException or JsonException or FormatException or Win32Exception)
             { update = null; status.Text = LocalText.Display("Mise à jour refusée : " + error.Message); }
             finally { busy = false; Sync(); }
         }
@@ -73,9 +74,9 @@ public sealed class LocalUpdateWindow : Window
             if (update is not { Available: true } verified) return;
             long total = verified.Bytes;
             Progress<long> progress = new(count => status.Text = LocalText.Display($"Téléchargement : {count:N0} / {total:N0} octets"));
-            // The staged copy is kept for the user and is not disposed here: its receipt lets the
-            // cleaner recognise it later as a residue created by the application.
-            OwnedTempCopy copy = await SignedUpdates.DownloadAsync(verified, client, Path.Combine(ShieldStorageLocations.DataRoot, "updates"), progress, CancellationToken.None);
+            // Disposing releases the held handles only; the staged file and its receipt stay, so the
+            // cleaner can recognise it later as a residue created by the application.
+            using OwnedTempCopy copy = await SignedUpdates.DownloadAsync(verified, client, Path.Combine(ShieldStorageLocations.DataRoot, "updates"), progress, CancellationToken.None);
             update = null;
             status.Text = LocalText.Display($"Paquet {verified.Version} vérifié et mis en attente. Aucune installation n'a été lancée.");
             staged.Text = copy.Receipt.Path; staged.Visibility = Visibility.Visible;

@@ -33,7 +33,7 @@ public static class Localization
     {
         switch (node)
         {
-            case Window window when !BindingOperations.IsDataBound(window, Window.TitleProperty):
+            case Window window:
                 window.Title = LocalText.Display(window.Title);
                 break;
             case ContentControl { Content: string text } control when !BindingOperations.IsDataBound(control, ContentControl.ContentProperty):

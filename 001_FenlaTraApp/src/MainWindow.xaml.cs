@@ -161,6 +161,6 @@ public partial class MainWindow : Window
         // deferred Close through, even if StopAsync threw.
         if(closingComplete)return;e.Cancel=true;if(closingStarted)return;closingStarted=true;IsEnabled=false;
         try{await viewModel.StopAsync();}
-        finally{closingComplete=true;Dispatcher.BeginInvoke(Close);}
+        finally{closingComplete=true;_=Dispatcher.BeginInvoke(Close);}
     }
 }

@@ -12,7 +12,8 @@ namespace FenlaTra.App;
 
 /// <summary>
 /// Exact preview of the selected real actions with one consent for files and one for startup
-/// changes. Selected Windows guidance choices are opened separately, under their own consent.
+/// changes. Selected Windows guidance choices are listed with their own consent and go through the
+/// same confirmation, so none of the selection is left behind.
 /// </summary>
 public sealed class RealMaintenanceWindow : Window
 {
@@ -27,13 +28,15 @@ public sealed class RealMaintenanceWindow : Window
         string[] selected = model.Choices.Where(x => x.Selected && x.Available).Select(x => x.Action.Id).ToArray();
         string[] real = selected.Where(x => x.StartsWith("real-", StringComparison.Ordinal)).ToArray();
         string[] guides = selected.Except(real).ToArray();
-        if (guides.Length > 0) AddGuidance(model, panel, guides);
         TextBlock status = new() { TextWrapping = TextWrapping.Wrap, Foreground = (Brush)Application.Current.FindResource("Cyan"), Margin = new Thickness(0, 12, 0, 12) };
+        MaintenancePlan? guidance = null;
         RealMaintenancePlan? plan = null;
-        try { plan = model.PrepareRealSelected(real); }
+        // Guidance goes through the gate and the real actions through their own plan; both need an
+        // idle model with a result, so either refusal leaves nothing to confirm.
+        try { if (guides.Length > 0) guidance = model.PrepareSelected(guides); plan = model.PrepareRealSelected(real); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
         { status.Text = LocalText.Display("Aperçu refusé : " + error.Message); }
-        if (plan is not null) AddPreview(model, panel, plan, status);
+        if (plan is not null) AddPreview(model, panel, plan, guidance, status);
         panel.Children.Add(status);
         Button close = new() { Content = LocalText.Display("ANNULER"), Margin = new Thickness(0, 8, 0, 0) };
         close.Click += (_, _) => Close();
@@ -41,25 +44,27 @@ public sealed class RealMaintenanceWindow : Window
         Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     }
 
-    private void AddPreview(MaintenanceViewModel model, StackPanel panel, RealMaintenancePlan plan, TextBlock status)
+    private void AddPreview(MaintenanceViewModel model, StackPanel panel, RealMaintenancePlan plan, MaintenancePlan? guidance, TextBlock status)
     {
+        CheckBox guideConsent = new() { Content = LocalText.Display("J'autorise l'ouverture des seuls paramètres Windows listés ; aucune modification automatique"), Margin = new Thickness(0, 4, 0, 4) };
+        if (guidance is not null)
+        {
+            panel.Children.Add(new TextBlock { Text = LocalText.Display("Guidages Windows · vous agissez vous-même dans les paramètres ouverts\n" + string.Join("\n", guidance.Items.Select(x => $"• {x.Title} · {x.Detail}"))), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 4) });
+            panel.Children.Add(guideConsent);
+        }
         panel.Children.Add(new TextBox { Text = LocalText.Display(plan.Detail), IsReadOnly = true, TextWrapping = TextWrapping.Wrap, MaxHeight = 260, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 12, 0, 8) });
         panel.Children.Add(new TextBlock { Text = LocalText.Get("TrialBeforeExecution"), TextWrapping = TextWrapping.Wrap, Foreground = (Brush)Application.Current.FindResource("Muted") });
         SelectedRecycleCleaner? recycleCleaner = null;
         RecycleSelection? recycle = null;
-        bool startupPart = plan.Startup is not null || plan.Restore.Count > 0;
-        CheckBox files = new() { Content = LocalText.Display("Je confirme la suppression définitive des seuls fichiers listés et des éléments de corbeille choisis"), Margin = new Thickness(0, 12, 0, 4) };
+        // Recycle items ride on the cleaner run and its files consent, so they are offered only
+        // when the plan has files.
+        bool filesPart = plan.Cleaner is not null, startupPart = plan.Startup is not null || plan.Restore.Count > 0;
+        CheckBox files = new() { Content = LocalText.Display("Je confirme la suppression définitive des seuls fichiers listés et des éléments de corbeille choisis"), Visibility = filesPart ? Visibility.Visible : Visibility.Collapsed, Margin = new Thickness(0, 12, 0, 4) };
         CheckBox startup = new() { Content = LocalText.Display("Je confirme les changements du démarrage listés ; sauvegarde et retour arrière disponibles"), Visibility = startupPart ? Visibility.Visible : Visibility.Collapsed, Margin = new Thickness(0, 4, 0, 4) };
-        Button addRecycle = new() { Content = LocalText.Display("AJOUTER DES ÉLÉMENTS DE LA CORBEILLE…"), Margin = new Thickness(0, 12, 0, 0) };
+        Button addRecycle = new() { Content = LocalText.Display("AJOUTER DES ÉLÉMENTS DE LA CORBEILLE…"), Visibility = files.Visibility, Margin = new Thickness(0, 12, 0, 0) };
         TextBlock recycleSummary = new() { TextWrapping = TextWrapping.Wrap, Foreground = (Brush)Application.Current.FindResource("Violet") };
         Button execute = new() { Content = LocalText.Display("CONFIRMER CE RÉCAPITULATIF"), IsEnabled = false, Margin = new Thickness(0, 12, 0, 0) };
-        void Sync()
-        {
-            // Recycle items ride on the files consent, so that box shows whenever either is present.
-            bool filesPart = plan.Cleaner is not null || recycle is not null;
-            files.Visibility = filesPart ? Visibility.Visible : Visibility.Collapsed;
-            execute.IsEnabled = (!filesPart || files.IsChecked == true) && (!startupPart || startup.IsChecked == true);
-        }
+        void Sync() => execute.IsEnabled = (!filesPart || files.IsChecked == true) && (!startupPart || startup.IsChecked == true);
         files.Checked += (_, _) => Sync(); files.Unchecked += (_, _) => Sync();
         startup.Checked += (_, _) => Sync(); startup.Unchecked += (_, _) => Sync();
         addRecycle.Click += (_, _) =>
@@ -75,6 +80,21 @@ public sealed class RealMaintenanceWindow : Window
         execute.Click += async (_, _) =>
         {
             if (!execute.IsEnabled) return;
+            // Guidance runs first because the real run keeps the model busy, and Complete refuses a
+            // busy model. Without its consent the gate records the guides as refused.
+            if (guidance is not null)
+            {
+                try { model.Complete(guidance, guideConsent.IsChecked == true, address => { using var process = Process.Start(new ProcessStartInfo(address) { UseShellExecute = true }); return true; }); }
+                catch (InvalidOperationException error)
+                {
+                    execute.IsEnabled = false;
+                    status.Text = LocalText.Display("Guidage Windows refusé ; aucune action exécutée : " + error.Message);
+                    return;
+                }
+                // The gate runs a plan once: if the real run is refused below and the consents are
+                // ticked again, the next confirmation goes straight to the real run.
+                guidance = null; guideConsent.IsEnabled = false;
+            }
             Task run;
             // The view model checks the consents again and refuses synchronously, before anything
             // runs, so a refusal keeps this window open.
@@ -91,34 +111,5 @@ public sealed class RealMaintenanceWindow : Window
         };
         foreach (UIElement element in new UIElement[] { addRecycle, recycleSummary, files, startup, execute }) panel.Children.Add(element);
         Sync();
-    }
-
-    private static void AddGuidance(MaintenanceViewModel model, StackPanel panel, string[] ids)
-    {
-        TextBlock result = new() { TextWrapping = TextWrapping.Wrap, Foreground = (Brush)Application.Current.FindResource("Cyan"), Margin = new Thickness(0, 8, 0, 12) };
-        MaintenancePlan guidePlan;
-        try { guidePlan = model.PrepareSelected(ids); }
-        catch (InvalidOperationException error)
-        {
-            result.Text = LocalText.Display("Guidage Windows refusé : " + error.Message);
-            panel.Children.Add(result);
-            return;
-        }
-        panel.Children.Add(new TextBlock { Text = LocalText.Display("Guidages Windows · vous agissez vous-même dans les paramètres ouverts\n" + string.Join("\n", guidePlan.Items.Select(x => $"• {x.Title} · {x.Detail}"))), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 4) });
-        CheckBox consent = new() { Content = LocalText.Display("J'autorise l'ouverture des seuls paramètres Windows listés ; aucune modification automatique"), Margin = new Thickness(0, 4, 0, 4) };
-        Button open = new() { Content = LocalText.Display("OUVRIR LES PARAMÈTRES WINDOWS"), IsEnabled = false };
-        consent.Checked += (_, _) => open.IsEnabled = true;
-        consent.Unchecked += (_, _) => open.IsEnabled = false;
-        open.Click += (_, _) =>
-        {
-            if (consent.IsChecked != true) return;
-            // The gate passes only its fixed settings addresses. A shell launch of a protocol may
-            // hand back no process, so only an exception (caught by the gate) counts as a failure.
-            try { model.Complete(guidePlan, true, address => { using var process = Process.Start(new ProcessStartInfo(address) { UseShellExecute = true }); return true; }); result.Text = LocalText.Display(model.Final); }
-            catch (InvalidOperationException error) { result.Text = LocalText.Display("Guidage Windows refusé : " + error.Message); }
-            // The gate runs a prepared plan once, so the section is closed after any attempt.
-            finally { open.IsEnabled = false; consent.IsEnabled = false; }
-        };
-        foreach (UIElement element in new UIElement[] { consent, open, result }) panel.Children.Add(element);
     }
 }

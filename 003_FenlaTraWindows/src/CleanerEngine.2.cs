@@ -186,8 +186,9 @@ public sealed partial class CleanerEngine
     private static SafeFileHandle OpenForDelete(string path)
     {
         // DELETE | READ_CONTROL | FILE_READ_ATTRIBUTES | SYNCHRONIZE, shared for reading only,
-        // OPEN_EXISTING, FILE_FLAG_OPEN_REPARSE_POINT.
-        var handle = CreateFileW(path, 0x00010000 | 0x00020000 | 0x80 | 0x00100000, 1, 0, 3, 0x00200000, 0);
+        // OPEN_EXISTING, FILE_FLAG_OPEN_REPARSE_POINT; in \\?\ form like Inspect, so a long path
+        // is not misread as missing (error 3).
+        var handle = CreateFileW(CleanerFileSafety.Native(CleanerFileSafety.Full(path)), 0x00010000 | 0x00020000 | 0x80 | 0x00100000, 1, 0, 3, 0x00200000, 0);
         if (!handle.IsInvalid) return handle;
         var error = Marshal.GetLastWin32Error(); handle.Dispose(); throw new Win32Exception(error);
     }

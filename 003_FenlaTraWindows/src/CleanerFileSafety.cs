@@ -139,7 +139,7 @@ public static class CleanerFileSafety
         while (true)
         {
             uint length = GetFinalPathNameByHandleW(handle, buffer, (uint)buffer.Length, 0);
-            if (length == 0) throw new Win32Exception(Marshal.GetLastPInvokeError());
+            if (length == 0) throw Unreadable(Marshal.GetLastPInvokeError());
             if (length < buffer.Length)
             {
                 var path = new string(buffer, 0, (int)length);
@@ -151,11 +151,16 @@ public static class CleanerFileSafety
     static unsafe T Query<T>(SafeFileHandle handle, int type) where T : unmanaged
     {
         T value;
-        if (!GetFileInformationByHandleEx(handle, type, &value, (uint)sizeof(T))) throw new Win32Exception(Marshal.GetLastPInvokeError());
+        if (!GetFileInformationByHandleEx(handle, type, &value, (uint)sizeof(T))) throw Unreadable(Marshal.GetLastPInvokeError());
         return value;
     }
-    static string Native(string full) => full.StartsWith(@"\\?\", StringComparison.Ordinal) ? full : full.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + full[2..] : @"\\?\" + full;
-    static Exception Failure(int error) => Marshal.GetExceptionForHR(unchecked((int)0x80070000 | error)) ?? new Win32Exception(error);
+    internal static string Native(string full) => full.StartsWith(@"\\?\", StringComparison.Ordinal) ? full : full.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + full[2..] : @"\\?\" + full;
+    // Only the types every caller catches: GetExceptionForHR alone gives ArgumentException for 87
+    // and COMException for unmapped codes; -1 ignores stale COM error info on the thread.
+    static Exception Failure(int error) => Marshal.GetExceptionForHR(unchecked((int)0x80070000 | error), -1) is { } mapped and (IOException or UnauthorizedAccessException) ? mapped : Unreadable(error);
+    // A query on an open handle: never a Win32Exception, so error 3 (volume without a drive letter
+    // in GetFinalPathNameByHandleW) is not read as "file vanished" by callers testing 2 and 3.
+    static IOException Unreadable(int error) => new(new Win32Exception(error).Message, unchecked((int)0x80070000 | error));
 
     [StructLayout(LayoutKind.Sequential)] struct FileBasicInfo { public long CreationTime, LastAccessTime, LastWriteTime, ChangeTime; public uint FileAttributes; }
     [StructLayout(LayoutKind.Sequential)] struct FileStandardInfo { public long AllocationSize, EndOfFile; public uint NumberOfLinks; public byte DeletePending, Directory; }

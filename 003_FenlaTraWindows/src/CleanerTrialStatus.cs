@@ -21,16 +21,19 @@ public sealed record CleanerTrialStatus(string State, DateTimeOffset ConfirmedUn
             using var client = new HubClient();
             var session = new HubLicenseSession(client, vault);
             var license = await session.VerifyStoredAsync(token);
-            if (session.HasFreshVerification) return From(null, license, license.At + TimeSpan.FromMinutes(2));
+            // The window also ends at the licence's own expiry, as HasFreshVerification does.
+            var until = license.At + TimeSpan.FromMinutes(2);
+            if (session.HasFreshVerification) return From(null, license, license.Expires < until ? license.Expires : until);
         }
         return From(await HubFreeTrial.RefreshAsync(token), null, null);
     }
 
     public static CleanerTrialStatus From(HubTrialState? trial, HubLicenseState? license, DateTimeOffset? confirmedUntil)
     {
-        // PAID needs both a verified licence and the end of its confirmation window.
+        // PAID needs both a verified licence and the end of its confirmation window; a trial state
+        // never shows as PAID.
         if (license is { Verified: true } && confirmedUntil is { } until)
             return new("PAID", until, HubFreeTrial.Notice("PAID"));
-        return trial is null ? Unknown : new(trial.State, DateTimeOffset.MinValue, HubFreeTrial.Notice(trial.State));
+        return trial is null || trial.State == "PAID" ? Unknown : new(trial.State, DateTimeOffset.MinValue, HubFreeTrial.Notice(trial.State));
     }
 }

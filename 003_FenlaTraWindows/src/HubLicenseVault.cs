@@ -29,7 +29,6 @@ public sealed class HubLicenseVault
     }
     public void Save(string license)
     {
-        CleanerFileSafety.CreateOwnedDirectory(directory);
         byte[] clear = Encoding.UTF8.GetBytes(license);
         try { ShieldStorageLocations.WriteVerifiedText(KeyPath, Convert.ToBase64String(Crypt(clear, true))); }
         finally { CryptographicOperations.ZeroMemory(clear); }

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using FenlaTra.Core;
@@ -45,7 +46,7 @@ public static class OwnedTemporaryStore
                     && RootName.IsMatch(Path.GetFileName(root)) && CleanerFileSafety.Same(Path.GetDirectoryName(path), root) && CleanerFileSafety.Same(path, identity.CanonicalPath))
                     receipts.Add(receipt);
             }
-            catch (JsonException) { }
+            catch (Exception error) when (error is JsonException or IOException or UnauthorizedAccessException or Win32Exception) { }
         }
         return receipts;
     }

@@ -53,7 +53,7 @@ public static partial class SignedUpdates
             Uri url = AllowedUri(signed.GetProperty("url").GetString()!, authority);
             long bytes = signed.GetProperty("bytes").GetInt64();
             string sha = signed.GetProperty("sha256").GetString()!;
-            if (bytes is < 1 or > MaximumPackageBytes || !Regex.IsMatch(sha, "^[0-9A-F]{64}$", RegexOptions.CultureInvariant))
+            if (bytes is < 1 or > MaximumPackageBytes || !Regex.IsMatch(sha, @"^[0-9A-F]{64}\z", RegexOptions.CultureInvariant))
                 throw new IOException("Taille ou empreinte du paquet refusée.");
             if (!DateTimeOffset.TryParseExact(signed.GetProperty("expires").GetString(), "yyyy-MM-dd'T'HH:mm:ss'Z'",
                 CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTimeOffset expires))

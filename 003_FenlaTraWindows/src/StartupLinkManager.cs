@@ -47,7 +47,8 @@ public sealed class StartupLinkManager
         if (!Directory.Exists(undoFolder)) return [];
         var records = new List<StartupUndo>();
         foreach (var file in Directory.EnumerateFiles(undoFolder, "*.json", SearchOption.TopDirectoryOnly).Take(256))
-            try { records.Add(LoadUndo(Path.GetFileNameWithoutExtension(file))); }
+            // A record whose backup never arrived (interrupted before the move) has nothing to restore.
+            try { if (LoadUndo(Path.GetFileNameWithoutExtension(file)) is var undo && File.Exists(undo.Backup)) records.Add(undo); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or Win32Exception or JsonException or InvalidOperationException) { }
         return records;
     }
@@ -102,24 +103,26 @@ public sealed class StartupLinkManager
         if (current.Identity != link.Identity || current.Sha256 != link.Sha256) throw new IOException("Raccourci modifié depuis la lecture : conservé.");
         var undoId = Guid.NewGuid().ToString("N");
         var backup = Path.Combine(backupFolder, undoId, Path.GetFileName(link.Path));
+        var undoPath = Path.Combine(undoFolder, undoId + ".json");
         CleanerFileSafety.CreateOwnedDirectory(Path.GetDirectoryName(backup));
-        // The intent is journaled before the move, so an interrupted move still names its backup.
+        // Intent and undo record are durable before the move, so an interrupted move stays restorable.
         Append(new { e = "PREPARED", id = planId, undo = undoId, path = link.Path, sha256 = link.Sha256, backup });
         var pins = CleanerFileSafety.PinAncestors(link.Path, 3u); pins.AddRange(CleanerFileSafety.PinAncestors(backup, 3u));
         try
         {
+            ShieldStorageLocations.WriteVerifiedText(undoPath, JsonSerializer.Serialize(new StartupUndo(undoId, link, backup, link.Sha256)));
             File.Move(link.Path, backup, false);
-            try
-            {
-                if (Hash(ReadFile(backup).Bytes) != link.Sha256) throw new IOException("Sauvegarde non conforme : raccourci remis en place.");
-                ShieldStorageLocations.WriteVerifiedText(Path.Combine(undoFolder, undoId + ".json"), JsonSerializer.Serialize(new StartupUndo(undoId, link, backup, link.Sha256)));
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or Win32Exception)
-            {
-                // Without a verified backup and undo record, the shortcut goes back where it was.
-                if (!File.Exists(link.Path)) File.Move(backup, link.Path, false);
-                throw;
-            }
+            // A move across volumes that cannot delete its source still succeeds.
+            if (File.Exists(link.Path)) throw new IOException("Raccourci toujours présent : non désactivé.");
+            if (Hash(ReadFile(backup).Bytes) != link.Sha256) throw new IOException("Sauvegarde non conforme : raccourci remis en place.");
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or Win32Exception)
+        {
+            // Without a verified backup the shortcut goes back where it was; once it is there, its
+            // undo record goes (a leftover copy stays named by the journal).
+            if (!File.Exists(link.Path) && File.Exists(backup)) File.Move(backup, link.Path, false);
+            if (File.Exists(link.Path)) File.Delete(undoPath);
+            throw;
         }
         finally { foreach (var pin in pins) pin.Dispose(); }
         Append(new { e = "RESULT", id = planId, undo = undoId, path = link.Path, sha256 = link.Sha256, backup });

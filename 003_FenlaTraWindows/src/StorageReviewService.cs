@@ -61,7 +61,7 @@ public sealed class StorageReviewService
                     Save(new(proposal.Id, prepared.Root, prepared.ReviewRoot, [.. listed, entry]));
                     Directory.CreateDirectory(Path.GetDirectoryName(prepared.Target)!);
                     var pins = CleanerFileSafety.PinAncestors(copy.SelectedPath, 3u); pins.AddRange(CleanerFileSafety.PinAncestors(prepared.Target, 3u));
-                    try { CleanerFileSafety.VerifyAncestors(prepared.Target); moving = true; File.Move(copy.SelectedPath, prepared.Target, false); }
+                    try { moving = true; File.Move(copy.SelectedPath, prepared.Target, false); }
                     finally { foreach (var pin in pins) pin.Dispose(); }
                     // A same-volume move keeps the file object, so anything else was swapped in.
                     if (!SameObject(CleanerFileSafety.Inspect(prepared.Target), copy.SelectedIdentity))
@@ -92,7 +92,7 @@ public sealed class StorageReviewService
         foreach (var file in Directory.EnumerateFiles(directory, "review-*.json", SearchOption.TopDirectoryOnly).Take(256))
             // A receipt that fails its checks is left out; it is never restored from.
             try { if (Load(file) is { Copies.Count: > 0 } receipt) receipts.Add(receipt); }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or Win32Exception or JsonException) { }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or Win32Exception) { }
         return receipts;
     }
 
@@ -139,11 +139,13 @@ public sealed class StorageReviewService
 
     private StorageReviewReceipt Load(string path)
     {
-        var receipt = JsonSerializer.Deserialize<StorageReviewReceipt>(ShieldStorageLocations.ReadVerifiedText(path, 8 * 1024 * 1024))
-            ?? throw new IOException("Reçu vide.");
+        StorageReviewReceipt? receipt;
+        // Callers catch IOException, not JsonException.
+        try { receipt = JsonSerializer.Deserialize<StorageReviewReceipt>(ShieldStorageLocations.ReadVerifiedText(path, 8 * 1024 * 1024)); }
+        catch (JsonException e) { throw new IOException("Reçu illisible : refusé.", e); }
         // The receipt must sit under its own name, keep its review folder under its root and only
         // move copies between those two places.
-        if (receipt.Root is null || receipt.Copies is null || !CleanerFileSafety.Same(path, ReceiptPath(receipt.Id))
+        if (receipt?.Root is null || receipt.Copies is null || !CleanerFileSafety.Same(path, ReceiptPath(receipt.Id))
             || !CleanerFileSafety.Same(receipt.ReviewRoot, Path.Combine(receipt.Root, ".fenlatra-review-" + receipt.Id.ToString("N")))
             || receipt.Copies.Any(x => x?.Original is null || x.Review is null || x.Identity is null || x.Sha256 is null
                 || !CleanerFileSafety.Under(x.Original, receipt.Root) || CleanerFileSafety.Under(x.Original, receipt.ReviewRoot)

@@ -57,4 +57,28 @@ public class CollectorTests
         Assert.Same(snapshot, await collector.CollectAsync(CancellationToken.None));
         Assert.NotSame(snapshot, await collector.CollectAsync(CancellationToken.None, true));
     }
+
+    [Fact]
+    public void Selected_browser_profiles_get_the_cache_path_the_cleaner_recognises()
+    {
+        var root = Directory.CreateTempSubdirectory("fenlatra-browser-").FullName;
+        try
+        {
+            var data = Path.Combine(root, "User Data");
+            foreach (var name in new[] { "Default", "Guest Profile" }) { Directory.CreateDirectory(Path.Combine(data, name)); File.WriteAllText(Path.Combine(data, name, "Preferences"), "{}"); }
+            File.WriteAllText(Path.Combine(data, "Local State"), "{}");
+            var chrome = BrowserDiscovery.RegisterSelectedProfile("Chrome", Path.Combine(data, "Default"));
+            Assert.Equal(Path.Combine(data, "Default", "Cache", "Cache_Data"), chrome.CachePath);
+            Assert.True(BrowserGuidance.IsGuidableProfile(chrome));
+            Assert.False(BrowserGuidance.IsGuidableProfile(BrowserDiscovery.RegisterSelectedProfile("Edge", Path.Combine(data, "Guest Profile"))));
+            var firefox = Directory.CreateDirectory(Path.Combine(root, "abcd.default")).FullName;
+            File.WriteAllText(Path.Combine(firefox, "prefs.js"), "");
+            var profile = BrowserDiscovery.RegisterSelectedProfile("Firefox", firefox);
+            Assert.Equal(Path.Combine(firefox, "cache2", "entries"), profile.CachePath);
+            Assert.True(BrowserGuidance.IsGuidableProfile(profile));
+            // A folder that is not the profile itself is refused.
+            Assert.Throws<InvalidOperationException>(() => BrowserDiscovery.RegisterSelectedProfile("Chrome", data));
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }

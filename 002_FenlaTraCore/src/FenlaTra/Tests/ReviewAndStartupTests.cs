@@ -16,5 +16,7 @@ public class ReviewAndStartupTests
         var trial = CleanerTrialStatus.From(used, verified with { Verified = false }, until);
         Assert.Equal(("USED", DateTimeOffset.MinValue, HubFreeTrial.Notice("USED")), (trial.State, trial.ConfirmedUntil, trial.Notice));
         Assert.Equal("UNKNOWN", CleanerTrialStatus.From(null, verified, null).State);
+        // A trial answer reading PAID is never shown as paid without a verified licence.
+        Assert.Equal("UNKNOWN", CleanerTrialStatus.From(used with { State = "PAID" }, null, null).State);
     }
 }
