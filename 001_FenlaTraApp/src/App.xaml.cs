@@ -80,6 +80,8 @@ public partial class App : Application
             main.Show();
             // Started after Show so the window is already on screen while the first data loads.
             await viewModel.StartAsync();
+            // A trial session left reserved, in progress or to reconcile is offered again once.
+            if (HubFreeTrial.CanResume) await main.ResumeTrialAsync();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
