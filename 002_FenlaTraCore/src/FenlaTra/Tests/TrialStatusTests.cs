@@ -2,7 +2,7 @@ using FenlaTra.Windows;
 
 namespace FenlaTra.Tests;
 
-public class ReviewAndStartupTests
+public class TrialStatusTests
 {
     [Fact]
     public void Trial_status_reads_paid_only_for_a_verified_licence_with_a_confirmation_window()
