@@ -19,7 +19,7 @@ public sealed class HubAccountWindow : Window
 {
     public HubAccountWindow()
     {
-        Title = "TRINITY HUB · " + LocalText.Get("HubTitle"); Width = 680; Height = 520;
+        Title = "FENLATRA · " + LocalText.Get("HubTitle"); Width = 680; Height = 520;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = (Brush)Application.Current.FindResource("Background");
         Foreground = (Brush)Application.Current.FindResource("Text");

@@ -20,7 +20,7 @@ public sealed class LocalUpdateWindow : Window
 {
     public LocalUpdateWindow()
     {
-        Title = LocalText.Display("TRINITY · mise à jour locale"); Width = 700; Height = 480;
+        Title = LocalText.Display("FENLATRA · mise à jour locale"); Width = 700; Height = 480;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = (Brush)Application.Current.FindResource("Background");
         Foreground = (Brush)Application.Current.FindResource("Text");

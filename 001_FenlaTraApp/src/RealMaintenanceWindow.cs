@@ -19,7 +19,7 @@ public sealed class RealMaintenanceWindow : Window
 {
     public RealMaintenanceWindow(MaintenanceViewModel model)
     {
-        Title = LocalText.Display("TRINITY · actions sélectionnées"); Width = 760; Height = 640;
+        Title = LocalText.Display("FENLATRA · actions sélectionnées"); Width = 760; Height = 640;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = (Brush)Application.Current.FindResource("Background");
         Foreground = (Brush)Application.Current.FindResource("Text");
