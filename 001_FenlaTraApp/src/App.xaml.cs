@@ -67,13 +67,18 @@ public partial class App : Application
             // built.
             LocalText.Configure(new LocalStorage(dataDirectory).LoadSettings().Settings.Language);
             Localization.InstallResources();
-            CleanerViewModel cleaner = new(CleanerEngine.ForLocalPC(Path.Combine(ShieldStorageLocations.DataRoot, "cleaner")));
+            // --controlled-fixtures <folder> runs the analysis and its actions on a marked fixture, in
+            // the development tree only; the engine itself refuses any other folder.
+            ControlledMaintenanceSession? session = ShieldStorageLocations.IsDevelopment
+                && e.Args.SkipWhile(x => x != "--controlled-fixtures").Skip(1).FirstOrDefault() is { } fixture ? new(fixture) : null;
+            CleanerViewModel cleaner = new(session?.Engine ?? CleanerEngine.ForLocalPC(Path.Combine(ShieldStorageLocations.DataRoot, "cleaner")));
             var diagnosticCollector = new WindowsCollector();
             var performanceCollector = new PerformanceCollector();
             MainViewModel viewModel = new(diagnosticCollector, new WindowsSecurityAdapter(dataDirectory),
                 new LocalStorage(dataDirectory), performanceCollector, new AppCostCollector(), cleaner);
             viewModel.ConfigureMaintenance(new MaintenanceCoordinator(
                 diagnosticCollector, performanceCollector, () => cleaner.Engine, new MaintenanceHardwareReader()));
+            if (session is not null) viewModel.Maintenance!.AttachControlledFixtures(session);
             if (e.Args.Contains("--open-cleaner")) viewModel.Navigate("Cleaner");
             var main = new MainWindow(viewModel);
             MainWindow = main;

@@ -83,7 +83,11 @@ public partial class CleanerPanel : UserControl
         // Opens only when neither this panel nor the main window is busy.
         if (!VM.IsBusy && Window.GetWindow(this)?.DataContext is not MainViewModel { IsBusy: true }) new SelectedRecycleWindow(false) { Owner = Window.GetWindow(this) }.ShowDialog();
     }
-    private void PilotClick(object sender, RoutedEventArgs e) => VM.PreparePilot();
+    private void PilotClick(object sender, RoutedEventArgs e)
+    {
+        try { VM.PreparePilot(); }
+        catch (InvalidOperationException error) { VM.ReportError(error.Message); }
+    }
     private void BrowserHelpClick(object sender, RoutedEventArgs e)
     {
         // Only these three fixed pages can open. Any other tag throws instead.

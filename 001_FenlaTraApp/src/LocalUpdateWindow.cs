@@ -74,8 +74,8 @@ public sealed class LocalUpdateWindow : Window
             if (update is not { Available: true } verified) return;
             long total = verified.Bytes;
             Progress<long> progress = new(count => status.Text = LocalText.Display($"Téléchargement : {count:N0} / {total:N0} octets"));
-            // Disposing releases the held handles only; the staged file and its receipt stay, so the
-            // cleaner can recognise it later as a residue created by the application.
+            // Disposing releases the held handles only; the staged file and its receipt stay in the
+            // updates folder. The local cleaner has no owned-temporary root, so it does not offer them.
             using OwnedTempCopy copy = await SignedUpdates.DownloadAsync(verified, client, Path.Combine(ShieldStorageLocations.DataRoot, "updates"), progress, CancellationToken.None);
             update = null;
             status.Text = LocalText.Display($"Paquet {verified.Version} vérifié et mis en attente. Aucune installation n'a été lancée.");

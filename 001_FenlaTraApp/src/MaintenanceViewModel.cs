@@ -147,7 +147,7 @@ public sealed class MaintenanceViewModel : Observable
             foreach (var line in lines)
             {
                 using var document = JsonDocument.Parse(line);
-                if (document.RootElement.TryGetProperty("events", out var events))
+                if (document.RootElement.TryGetProperty("Events", out var events))
                 {
                     foreach (var item in JsonSerializer.Deserialize<MaintenanceEvent[]>(events.GetRawText()) ?? [])
                         AddEvent(item);

@@ -40,7 +40,7 @@ public static class BrowserDiscovery
     {
         var data = Path.GetDirectoryName(folder);
         if (data is null || !File.Exists(Path.Combine(folder, "Preferences")) || !File.Exists(Path.Combine(data, "Local State"))) return null;
-        return new(browser, Path.GetFileName(folder), folder, Path.Combine(folder, "Cache", "Cache_Data"), source, Text(Path.Combine(data, "Last Version")));
+        return new(browser, Path.GetFileName(folder), folder, Path.Combine(folder, "Cache", "Cache_Data"), source, "");
     }
     // Profiles kept under the roaming Profiles folder have their cache in the local mirror;
     // any other profile keeps its cache inside its own folder.
@@ -49,13 +49,7 @@ public static class BrowserDiscovery
         if (!File.Exists(Path.Combine(folder, "prefs.js"))) return null;
         var roaming = Path.Combine(Roaming, "Mozilla", "Firefox", "Profiles");
         var local = CleanerFileSafety.Same(Path.GetDirectoryName(folder), roaming) ? Path.Combine(Local, "Mozilla", "Firefox", "Profiles", Path.GetFileName(folder)) : folder;
-        var version = Text(Path.Combine(folder, "compatibility.ini")).Split('\n').Select(x => x.Trim()).FirstOrDefault(x => x.StartsWith("LastVersion=", StringComparison.Ordinal))?[12..].Split('_')[0] ?? "";
-        return new("Firefox", Path.GetFileName(folder), folder, Path.Combine(local, "cache2", "entries"), source, version);
-    }
-    private static string Text(string path)
-    {
-        try { return File.Exists(path) && new FileInfo(path).Length <= 16 * 1024 ? File.ReadAllText(path).Trim() : ""; }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return ""; }
+        return new("Firefox", Path.GetFileName(folder), folder, Path.Combine(local, "cache2", "entries"), source, "");
     }
 }
 
@@ -87,7 +81,7 @@ public static class BrowserGuidance
     public static BrowserGuide Prepare(BrowserProfileInfo profile, BrowserCleanupKind kind)
     {
         if (!IsGuidableProfile(profile)) throw new InvalidOperationException("Profil technique ou invité : guidage réservé aux profils utilisateur.");
-        var firefox = profile.Browser == "Firefox"; var scheme = profile.Browser == "Edge" ? "edge" : "chrome";
+        var firefox = profile.Browser == "Firefox";
         var open = $"1. Ouvrir {profile.Browser} avec le profil « {profile.Name} » ({profile.ProfilePath}).\n";
         var (heading, steps, warning) = kind switch
         {
@@ -99,10 +93,6 @@ public static class BrowserGuidance
                 ? "3. Section « Cookies et données de sites » : « Effacer des données… ».\n4. Cocher seulement « Cookies et données de sites », décocher le cache, puis « Effacer »."
                 : "3. Période : « Toutes les périodes ».\n4. Cocher seulement « Cookies et autres données de site », décocher le reste, puis « Effacer les données »."),
                 "Vous serez déconnecté des sites : vérifiez vos identifiants et la double authentification avant d'effacer."),
-            BrowserCleanupKind.Network => ("vider le cache DNS", open + (firefox
-                ? "2. Saisir about:networking#dns dans la barre d'adresse.\n3. Cliquer « Vider le cache DNS »."
-                : $"2. Saisir {scheme}://net-internals/#dns dans la barre d'adresse.\n3. Cliquer « Clear host cache »."),
-                "Effet temporaire : le navigateur reconstruit ce cache dès les prochaines visites."),
             _ => throw new InvalidOperationException("Type de nettoyage non pris en charge.")
         };
         var help = profile.Browser switch
