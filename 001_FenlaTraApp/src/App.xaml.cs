@@ -43,7 +43,7 @@ public partial class App : Application
             }
             // After a language switch, the new process waits up to 30 s for the old one to exit so
             // it can take the instance lease. GetProcessById throws ArgumentException when that
-            // process is already gone.
+            // process is already gone; after 30 s the wait throws TimeoutException. Both go on.
             if (e.Args is ["--language-restart", var processText] && int.TryParse(processText, out var resumedProcess))
             {
                 try
@@ -51,7 +51,7 @@ public partial class App : Application
                     using var previous = Process.GetProcessById(resumedProcess);
                     await previous.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
                 }
-                catch (ArgumentException) { }
+                catch (Exception exception) when (exception is ArgumentException or TimeoutException) { }
             }
             ShieldStorageLocations.Configure(ApplicationPaths.ResolveDataRoot(ApplicationPaths.ResolveRoot(), e.Args));
             instance = ShieldInstanceLease.TryAcquire();

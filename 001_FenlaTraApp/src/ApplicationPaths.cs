@@ -27,12 +27,16 @@ internal static class ApplicationPaths
         if (!exe.Equals(installRoot, StringComparison.OrdinalIgnoreCase)
             && !ShieldStorageLocations.IsDisposableInstallPath(exe))
             throw new IOException("Installation utilisateur non reconnue.");
-        // Reads at most 8 MiB (8 * 1024 * 1024 = 8,388,608 bytes). A missing property throws
-        // instead of passing the check.
-        using var receipt = JsonDocument.Parse(ShieldStorageLocations.ReadVerifiedText(Path.Combine(exe, ".fenlatra-installation"), 8 * 1024 * 1024));
-        if (receipt.RootElement.GetProperty("product_code").GetString() != "FENLATRA"
-            || receipt.RootElement.GetProperty("schema").GetInt32() != 1)
-            throw new IOException("Reçu d’installation invalide.");
+        // Reads at most 8 MiB (8 * 1024 * 1024 = 8,388,608 bytes). A malformed receipt or a missing
+        // property throws IOException instead of passing the check.
+        try
+        {
+            using var receipt = JsonDocument.Parse(ShieldStorageLocations.ReadVerifiedText(Path.Combine(exe, ".fenlatra-installation"), 8 * 1024 * 1024));
+            if (receipt.RootElement.GetProperty("product_code").GetString() != "FENLATRA"
+                || receipt.RootElement.GetProperty("schema").GetInt32() != 1)
+                throw new IOException("Reçu d’installation invalide.");
+        }
+        catch (Exception e) when (e is JsonException or KeyNotFoundException or FormatException) { throw new IOException("Reçu d’installation invalide.", e); }
         return exe;
     }
     internal static string ResolveDataRoot(string root, string[] args)

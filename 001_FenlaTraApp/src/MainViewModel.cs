@@ -188,9 +188,6 @@ public sealed class MainViewModel : Observable
             diagnostics = await diagnosticTask; UpdateMetrics();
             if (appCostCollector is not null) appCost = appCostCollector.Sample();
             Notify(nameof(WindowsTitle), nameof(WindowsDetail), nameof(ProcessorDetail), nameof(DataStatus), nameof(DiagnosticSources), nameof(DetailedMemory), nameof(AppCpuText), nameof(AppMemoryText), nameof(AppCostDetail));
-            // The force flag doubles as the manual flag. A manual refresh always writes a trend
-            // point, while automatic ones write at most one per minute.
-            await SaveTrendAsync(forceSecurity, token);
             if (securityTask is not null)
             {
                 security = await securityTask;
@@ -200,6 +197,9 @@ public sealed class MainViewModel : Observable
                 Notify(nameof(SecurityTitle), nameof(ProviderStateSummary), nameof(ProviderNames), nameof(SecurityDetail), nameof(SecurityFreshness));
                 await RecordAsync("SECURITY_READ", "Lecture des états Windows ; aucune intervention.", token);
             }
+            // The force flag doubles as the manual flag. A manual refresh always writes a trend
+            // point, while automatic ones write at most one per minute.
+            await SaveTrendAsync(forceSecurity, token);
             // This is reached only when every step succeeded. After a caught failure,
             // RefreshStatus keeps showing the previous successful time.
             lastRefresh = DateTimeOffset.UtcNow;
@@ -329,7 +329,7 @@ public sealed class MainViewModel : Observable
     }
     public async Task SaveSettingsAsync()
     {
-        try { await storage.SaveSettingsAsync(settings, lifetime.Token); await RecordAsync("SETTINGS", "Préférence d'actualisation locale enregistrée.", lifetime.Token); }
+        try { await storage.SaveSettingsAsync(settings, lifetime.Token); await RecordAsync("SETTINGS", "Préférence d'actualisation locale enregistrée.", lifetime.Token); Changed(nameof(ErrorMessage)); }
         catch (OperationCanceledException) { }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { error = "Les paramètres n'ont pas pu être enregistrés."; Changed(nameof(ErrorMessage)); }
     }
