@@ -29,7 +29,7 @@ public sealed class LocalStorage
     }
     public async Task SaveSettingsAsync(AppSettings settings, CancellationToken token)
     {
-        // This gate serializes settings writes and journal appends on one instance.
+        // This gate serializes settings writes, journal appends and journal reads on one instance.
         await gate.WaitAsync(token);
         try { Directory.CreateDirectory(root); await File.WriteAllTextAsync(Path.Combine(root, "settings.json"), JsonSerializer.Serialize(settings.Validate(), Options), token); }
         finally { gate.Release(); }
@@ -52,22 +52,28 @@ public sealed class LocalStorage
     {
         var path = Path.Combine(root, "events.jsonl");
         if (!File.Exists(path)) return [];
-        // Keeps only the last 100 parsed entries, skipping lines over 16384 characters and lines
-        // that fail to parse.
-        var recent = new Queue<JournalEntry>(); using var stream = new StreamReader(path); string? line;
-        while ((line = stream.ReadLine()) is not null)
-            if(line.Length <= 16384)
-                try
-                {
-                    var parsed = JsonSerializer.Deserialize<JournalEntry>(line);
-                    if (parsed is not null)
+        // Reading takes the same gate, so an append never meets the open reader.
+        gate.Wait();
+        try
+        {
+            // Keeps only the last 100 parsed entries, skipping lines over 16384 characters and lines
+            // that fail to parse.
+            var recent = new Queue<JournalEntry>(); using var stream = new StreamReader(path); string? line;
+            while ((line = stream.ReadLine()) is not null)
+                if(line.Length <= 16384)
+                    try
                     {
-                        recent.Enqueue(parsed);
-                        if (recent.Count > 100) recent.Dequeue();
+                        var parsed = JsonSerializer.Deserialize<JournalEntry>(line);
+                        if (parsed is not null)
+                        {
+                            recent.Enqueue(parsed);
+                            if (recent.Count > 100) recent.Dequeue();
+                        }
                     }
-                }
-                catch (JsonException) { continue; }
-        // Newest entry first.
-        return recent.Reverse().ToArray();
+                    catch (JsonException) { continue; }
+            // Newest entry first.
+            return recent.Reverse().ToArray();
+        }
+        finally { gate.Release(); }
     }
 }

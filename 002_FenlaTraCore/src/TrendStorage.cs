@@ -56,32 +56,41 @@ public sealed class TrendStorage
         {
             return [];
         }
-        var result = new Queue<TrendPoint>();
-        foreach (var line in File.ReadLines(path))
+        // Reading takes the writer gate, so an append never meets the open reader.
+        gate.Wait();
+        try
         {
-            // Overlong lines are skipped without parsing.
-            if (line.Length > 4096)
+            var result = new Queue<TrendPoint>();
+            foreach (var line in File.ReadLines(path))
             {
-                continue;
-            }
-            try
-            {
-                if (JsonSerializer.Deserialize<TrendPoint>(line) is { } point)
+                // Overlong lines are skipped without parsing.
+                if (line.Length > 4096)
                 {
-                    result.Enqueue(point);
-                    // Only the last 60 readable points are kept.
-                    if (result.Count > 60)
+                    continue;
+                }
+                try
+                {
+                    if (JsonSerializer.Deserialize<TrendPoint>(line) is { } point)
                     {
-                        result.Dequeue();
+                        result.Enqueue(point);
+                        // Only the last 60 readable points are kept.
+                        if (result.Count > 60)
+                        {
+                            result.Dequeue();
+                        }
                     }
                 }
+                catch (JsonException)
+                {
+                    // Corrupt trend lines are ignored.
+                }
             }
-            catch (JsonException)
-            {
-                // Corrupt trend lines are ignored.
-            }
+            // Newest point first.
+            return result.Reverse().ToArray();
         }
-        // Newest point first.
-        return result.Reverse().ToArray();
+        finally
+        {
+            gate.Release();
+        }
     }
 }
