@@ -202,7 +202,11 @@ public sealed class HubClient:IDisposable{
    return staged;
   }catch{staged.Dispose();throw;}
  }
- public async Task<string> DownloadAsync(ShieldUpdateManifest manifest,string bearer,string dataDirectory,CancellationToken token)=>(await StageUpdateAsync(manifest,bearer,dataDirectory,token)).Receipt.Path;
+ public async Task<string> DownloadAsync(ShieldUpdateManifest manifest,string bearer,string dataDirectory,CancellationToken token){
+  // The staged file stays; only the handles its copy holds are released.
+  using OwnedTempCopy staged=await StageUpdateAsync(manifest,bearer,dataDirectory,token);
+  return staged.Receipt.Path;
+ }
  /// <summary>
  /// Unknown event types are refused before any request is sent.
  /// </summary>

@@ -67,6 +67,8 @@ public static class ShieldStorageLocations
             }
             File.Move(temp, path, true);
         }
+        // A failed write or move leaves no temporary file behind.
+        catch { File.Delete(temp); throw; }
         finally { foreach (var owned in ancestors) owned.Dispose(); }
     }
     public static string ReadVerifiedText(string path, int maximumBytes)

@@ -21,7 +21,7 @@ public static class StorageActionPreparation {
     public static Task<StorageActionProposal> PrepareAsync(LargeSpaceReport report, IReadOnlyCollection<string> selected, CancellationToken token) => Task.Run(() => {
         if (selected.Count == 0 || selected.Distinct(StringComparer.OrdinalIgnoreCase).Count() != selected.Count || StorageFolderAnalyzer.Protected(report.Root)) throw new InvalidOperationException("Sélection distincte dans un dossier autorisé requise.");
         var groups = report.Duplicates.Where(g => g.Copies.Any(x => selected.Contains(x.Path, StringComparer.OrdinalIgnoreCase))).ToArray();
-        if (selected.Any(path => !groups.Any(g => g.Copies.Any(c => c.Path == path)))) throw new InvalidOperationException("Copie hors résultat.");
+        if (selected.Any(path => !groups.Any(g => g.Copies.Any(c => string.Equals(c.Path, path, StringComparison.OrdinalIgnoreCase))))) throw new InvalidOperationException("Copie hors résultat.");
         var pairs = new List<StorageCopyProposal>();
         long bytesRead = 0;
         var operation = Stopwatch.StartNew();
@@ -38,8 +38,9 @@ public static class StorageActionPreparation {
                 if (StorageFolderAnalyzer.Protected(choice.Path) || StorageFolderAnalyzer.Protected(kept.Path) || !CleanerFileSafety.Under(choice.Path, report.Root) || !CleanerFileSafety.Under(kept.Path, report.Root)) throw new IOException("Copie protégée.");
                 // These handles stay open through the comparison and are disposed in finally, even
                 // when a check throws.
-                var safeParents = CleanerFileSafety.PinAncestors(choice.Path, 3u); var safeKeptParents = CleanerFileSafety.PinAncestors(kept.Path, 3u);
+                var safeParents = CleanerFileSafety.PinAncestors(choice.Path, 3u); List<SafeFileHandle>? safeKeptParents = null;
                 try {
+                    safeKeptParents = CleanerFileSafety.PinAncestors(kept.Path, 3u);
                     using var selectedStream = CleanerFileSafety.OpenJournalRead(choice.Path); using var keptStream = CleanerFileSafety.OpenJournalRead(kept.Path);
                     if (CleanerFileSafety.InspectHandle(selectedStream.SafeFileHandle) != choice.Identity || CleanerFileSafety.InspectHandle(keptStream.SafeFileHandle) != kept.Identity) throw new IOException("Copie modifiée depuis l'analyse.");
                     using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
@@ -51,7 +52,7 @@ public static class StorageActionPreparation {
                     // are checked again to catch changes made during reading.
                     if (keptStream.ReadByte() != -1 || Convert.ToHexString(hash.GetHashAndReset()) != group.Sha256 || CleanerFileSafety.InspectHandle(selectedStream.SafeFileHandle) != choice.Identity || CleanerFileSafety.InspectHandle(keptStream.SafeFileHandle) != kept.Identity) throw new IOException("Copie non stable.");
                     pairs.Add(new StorageCopyProposal(choice.Path, kept.Path, choice.Bytes, group.Sha256, choice.Identity, kept.Identity));
-                } finally { foreach (var handle in safeParents) handle.Dispose(); foreach (var handle in safeKeptParents) handle.Dispose(); }
+                } finally { foreach (var handle in safeParents) handle.Dispose(); foreach (var handle in safeKeptParents ?? []) handle.Dispose(); }
             }
         }
         return new StorageActionProposal(Guid.NewGuid(), DateTimeOffset.UtcNow, report.Root, pairs.ToImmutableArray(), "Préparation uniquement. Copies choisies et copies conservées revalidées par identité, SHA256 et octets. Aucun doublon déclaré inutile ; aucune suppression exécutée ou autorisée par ce document.");

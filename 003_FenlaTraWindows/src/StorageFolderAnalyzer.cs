@@ -276,9 +276,10 @@ public static class StorageFolderAnalyzer
                 return false;
             }
             var pinnedFirst = CleanerFileSafety.PinAncestors(first.Path, 3u);
-            var pinnedSecond = CleanerFileSafety.PinAncestors(second.Path, 3u);
+            List<Microsoft.Win32.SafeHandles.SafeFileHandle>? pinnedSecond = null;
             try
             {
+                pinnedSecond = CleanerFileSafety.PinAncestors(second.Path, 3u);
                 using var one = CleanerFileSafety.OpenJournalRead(first.Path);
                 using var two = CleanerFileSafety.OpenJournalRead(second.Path);
                 Verify(one, first); Verify(two, second);
