@@ -3,7 +3,7 @@ using FenlaTra.Core;
 
 namespace FenlaTra.Tests;
 
-public class SecondPassContractsTests
+public class BrowserGuideTests
 {
     [Fact]
     public void Browser_guide_is_informational_and_never_runtime_authorized()

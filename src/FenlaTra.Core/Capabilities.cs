@@ -1,6 +1,6 @@
 namespace FenlaTra.Core;
 
-public static class P1Capabilities
+public static class Capabilities
 {
     /// <summary>
     /// Being const, these values are copied into calling code at build time; changing one requires

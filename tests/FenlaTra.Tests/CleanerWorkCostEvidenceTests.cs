@@ -3,7 +3,7 @@ using FenlaTra.Core;
 
 namespace FenlaTra.Tests;
 
-public class DormantContractsTests
+public class CleanerWorkCostEvidenceTests
 {
     [Fact]
     public void CleanerWorkCost_errors_in_the_same_unit()
