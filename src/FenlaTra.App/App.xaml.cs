@@ -119,7 +119,7 @@ public partial class App : Application
                 Directory.Exists(Path.Combine(directory.FullName, "src", "FenlaTra.App")))
             {
                 var root = Path.GetFullPath(directory.FullName).TrimEnd(Path.DirectorySeparatorChar);
-                if (!string.Equals(root, "D:\\SAUVEGARDE\\FENLATRA", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(root, ShieldStorageLocations.DevelopmentProject, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Développement limité au projet officiel sur D:.");
                 return root;
             }

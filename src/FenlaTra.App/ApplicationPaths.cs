@@ -13,10 +13,10 @@ internal static class ApplicationPaths
         // BaseDirectory ends with a separator. Trimming it lets the exact comparisons below match
         // folder paths written without one.
         var exe = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\');
-        if (exe.StartsWith(@"D:\SAUVEGARDE\FENLATRA\", StringComparison.OrdinalIgnoreCase))
+        if (exe.StartsWith(ShieldStorageLocations.DevelopmentProject + @"\", StringComparison.OrdinalIgnoreCase))
         {
             for (var d = new DirectoryInfo(exe); d != null; d = d.Parent)
-                if (d.FullName.Equals(@"D:\SAUVEGARDE\FENLATRA", StringComparison.OrdinalIgnoreCase)
+                if (d.FullName.Equals(ShieldStorageLocations.DevelopmentProject, StringComparison.OrdinalIgnoreCase)
                     && File.Exists(Path.Combine(d.FullName, "global.json")))
                     return d.FullName;
             throw new IOException("Arbre de développement incomplet.");
@@ -41,7 +41,7 @@ internal static class ApplicationPaths
     }
     internal static string ResolveDataRoot(string root, string[] args)
     {
-        if (root.Equals(@"D:\SAUVEGARDE\FENLATRA", StringComparison.OrdinalIgnoreCase)) return Path.Combine(root, ".data");
+        if (root.Equals(ShieldStorageLocations.DevelopmentProject, StringComparison.OrdinalIgnoreCase)) return Path.Combine(root, ".data");
         if (ShieldStorageLocations.IsDisposableInstallPath(root))
         {
             var distribution = FenlaTra.Windows.DistributionConfiguration.Load(root);

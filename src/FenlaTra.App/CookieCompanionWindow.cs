@@ -70,5 +70,5 @@ internal sealed class CookieCompanionWindow : Window
     /// application binaries.
     /// </summary>
     private static string ShieldStorageLocationsPath() =>
-        Path.Combine(ShieldStorageLocations.IsDevelopment ? @"D:\SAUVEGARDE\FENLATRA" : AppContext.BaseDirectory, "browser-connector");
+        Path.Combine(ShieldStorageLocations.IsDevelopment ? ShieldStorageLocations.DevelopmentProject : AppContext.BaseDirectory, "browser-connector");
 }

@@ -187,7 +187,7 @@ public sealed class MaintenanceViewModel : Observable
         controlledSession = session;
     }
 
-    private void Tick(object? sender, EventArgs e) { FlushCount(); FlushActionProgress(); Changed("Elapsed"); }
+    private void Tick(object? sender, EventArgs e) { FlushCount(); FlushActionProgress(); Changed(nameof(Elapsed)); }
 
     public Task AnalyzeAsync()
     {
@@ -231,7 +231,7 @@ public sealed class MaintenanceViewModel : Observable
             // lastSequence follows the confirmed events, and any pending count is dropped so a
             // stale count is not applied after the result.
             RecentEvents.Clear(); foreach (var x in Result.Events.TakeLast(3).Reverse()) RecentEvents.Add(new(x)); lastSequence = Result.Events.LastOrDefault()?.Sequence ?? 0; pendingCount = null;
-            foreach (var x in Result.Modules.SelectMany(x => x.Actions)) { var c = new MaintenanceChoice(x); c.PropertyChanged += (_, _) => { Changed("CanPreview"); Changed("ActionReason"); }; Choices.Add(c); }
+            foreach (var x in Result.Modules.SelectMany(x => x.Actions)) { var c = new MaintenanceChoice(x); c.PropertyChanged += (_, _) => { Changed(nameof(CanPreview)); Changed(nameof(ActionReason)); }; Choices.Add(c); }
             // Fixture choices come first. AddRealChoicesAsync returns early under a controlled
             // session, so only one family is ever offered.
             AddControlledChoices(); await AddRealChoicesAsync();
@@ -410,7 +410,7 @@ public sealed class MaintenanceViewModel : Observable
     private void AddChoice(MaintenanceAction action)
     {
         var c = new MaintenanceChoice(action);
-        c.PropertyChanged += (_, _) => { Changed("CanPreview"); Changed("ActionReason"); };
+        c.PropertyChanged += (_, _) => { Changed(nameof(CanPreview)); Changed(nameof(ActionReason)); };
         Choices.Add(c);
     }
 

@@ -57,7 +57,7 @@ public sealed partial class CleanerEngine : ICleanerEngine
     public static CleanerEngine ForIsolatedTests(string fixtureDirectory, Action? afterPrepared = null)
     {
         var fixture = CleanerFileSafety.Full(fixtureDirectory);
-        if (!CleanerFileSafety.Under(fixture, @"D:\SAUVEGARDE\FENLATRA\.data\cleaner-tests") || !File.Exists(Path.Combine(fixture, ".trinity-cleaner-fixture"))) throw new InvalidOperationException("Exécution de test limitée au jeu isolé marqué du projet.");
+        if (!CleanerFileSafety.Under(fixture, CleanerPilotReceipt.FixtureRoot) || !File.Exists(Path.Combine(fixture, ".trinity-cleaner-fixture"))) throw new InvalidOperationException("Exécution de test limitée au jeu isolé marqué du projet.");
         CleanerFileSafety.VerifyAncestors(Path.Combine(fixture, ".trinity-cleaner-fixture"));
         var engine = new CleanerEngine(
         [
@@ -90,7 +90,7 @@ public sealed partial class CleanerEngine : ICleanerEngine
     {
         var root = CleanerFileSafety.Full(fixture);
         // Both the profile folder and its cache must lie under the marked fixture.
-        if (!CleanerFileSafety.Under(root, @"D:\SAUVEGARDE\FENLATRA\.data\cleaner-tests") || !File.Exists(Path.Combine(root, ".trinity-native-browser-fixture")) || !CleanerFileSafety.Under(profile.CachePath, root) || !CleanerFileSafety.Under(profile.ProfilePath, root)) throw new InvalidOperationException("Profil natif de test neuf et marqué requis.");
+        if (!CleanerFileSafety.Under(root, CleanerPilotReceipt.FixtureRoot) || !File.Exists(Path.Combine(root, ".trinity-native-browser-fixture")) || !CleanerFileSafety.Under(profile.CachePath, root) || !CleanerFileSafety.Under(profile.ProfilePath, root)) throw new InvalidOperationException("Profil natif de test neuf et marqué requis.");
         CleanerFileSafety.VerifyAncestors(Path.Combine(root, "__probe__"));
         return new CleanerEngine([new Root(CleanerCategory.BrowserCache, "Cache natif " + profile.Browser, profile.Display, profile.CachePath, true, "BrowserCache")], root, true) { browserProfiles = [profile] };
     }
@@ -98,14 +98,14 @@ public sealed partial class CleanerEngine : ICleanerEngine
     public static CleanerEngine ForNativeShaderTests(string fixture)
     {
         var root = CleanerFileSafety.Full(fixture);
-        if (!CleanerFileSafety.Under(root, @"D:\SAUVEGARDE\FENLATRA\.data\cleaner-tests") || !File.Exists(Path.Combine(root, ".trinity-cleaner-fixture"))) throw new IOException("Jeu shader isolé marqué requis.");
+        if (!CleanerFileSafety.Under(root, CleanerPilotReceipt.FixtureRoot) || !File.Exists(Path.Combine(root, ".trinity-cleaner-fixture"))) throw new IOException("Jeu shader isolé marqué requis.");
         CleanerFileSafety.VerifyAncestors(Path.Combine(root, "__probe__"));
         return new CleanerEngine([new Root(CleanerCategory.ApplicationCache, "Cache shaders Windows", "", Path.Combine(root, "D3DSCache"), true, "ShaderCache")], root, true);
     }
 
     public static CleanerEngine ForOwnedTemporaryTests(string data)
     {
-        if (!CleanerFileSafety.Under(data, @"D:\SAUVEGARDE\FENLATRA\.data\cleaner-tests") || !File.Exists(Path.Combine(data, ".trinity-cleaner-fixture"))) throw new IOException("Jeu isolé marqué requis.");
+        if (!CleanerFileSafety.Under(data, CleanerPilotReceipt.FixtureRoot) || !File.Exists(Path.Combine(data, ".trinity-cleaner-fixture"))) throw new IOException("Jeu isolé marqué requis.");
         // There is one UserTemp root per recorded owned-temporary entry, so an empty store gives
         // an engine with no roots.
         return new CleanerEngine(OwnedTemporaryStore.Read(data).Select(x => new Root(CleanerCategory.UserTemp, "Résidu créé par SHIELD", "", x.Root, true, "OwnedTemp")), data, true);

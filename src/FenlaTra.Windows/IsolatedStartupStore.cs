@@ -23,7 +23,7 @@ public sealed class IsolatedStartupStore
         // The fixture must sit under the test root and contain the marker file, or construction
         // throws before any path is kept.
         var root = CleanerFileSafety.Full(fixture);
-        if (!CleanerFileSafety.Under(root, "D:\\SAUVEGARDE\\FENLATRA\\.data\\cleaner-tests") ||
+        if (!CleanerFileSafety.Under(root, CleanerPilotReceipt.FixtureRoot) ||
             !File.Exists(Path.Combine(root, ".trinity-cleaner-fixture")))
             throw new InvalidOperationException("Configuration isolée marquée requise.");
         path = Path.Combine(root, "fixture-startup.json");
@@ -33,7 +33,7 @@ public sealed class IsolatedStartupStore
 
     public IReadOnlyList<StartupSetting> Read()
     {
-        var pins = CleanerFileSafety.PinAncestors(path, 3u); try
+        var pins = CleanerFileSafety.PinAncestors(path); try
         { using var stream = CleanerFileSafety.OpenJournalRead(path); return Decode(ReadBytes(stream)); }
         finally { foreach (var p in pins) p.Dispose(); }
     }
@@ -43,7 +43,7 @@ public sealed class IsolatedStartupStore
         // An empty selection or a repeated id is refused.
         if (ids.Count == 0 || ids.Count != ids.Distinct().Count())
             throw new InvalidOperationException("Sélection explicite distincte requise.");
-        var pins = CleanerFileSafety.PinAncestors(path, 3u); try
+        var pins = CleanerFileSafety.PinAncestors(path); try
         {
             using var stream = CleanerFileSafety.OpenJournalRead(path);
             var identity = CleanerFileSafety.InspectHandle(stream.SafeFileHandle);
@@ -72,7 +72,7 @@ public sealed class IsolatedStartupStore
         // Pending is cleared before any work, so a plan runs at most once even when a later step
         // throws.
         pending = null; token.ThrowIfCancellationRequested();
-        var pins = CleanerFileSafety.PinAncestors(path, 3u); byte[] before, desired;
+        var pins = CleanerFileSafety.PinAncestors(path); byte[] before, desired;
         try
         {
             // FileShare.None blocks other writers between the check and the write.
@@ -108,7 +108,7 @@ public sealed class IsolatedStartupStore
             throw new InvalidOperationException("Retour arrière confirmé et résultat connu requis.");
         var (expected, result, original) = saved;
         token.ThrowIfCancellationRequested();
-        var pins = CleanerFileSafety.PinAncestors(path, 3u); try
+        var pins = CleanerFileSafety.PinAncestors(path); try
         {
             using var stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             Verify(stream, expected, result);
@@ -180,7 +180,7 @@ public sealed class IsolatedStartupStore
 
     private void Append(object entry)
     {
-        var pins = CleanerFileSafety.PinAncestors(journal, 3u); try
+        var pins = CleanerFileSafety.PinAncestors(journal); try
         {
             using var stream = CleanerFileSafety.OpenJournal(journal);
             // The 262144-byte cap is checked before writing, so the last entry may take the

@@ -107,10 +107,10 @@ public sealed class StartupLinkManager
         CleanerFileSafety.CreateOwnedDirectory(Path.GetDirectoryName(backup));
         // Intent and undo record are durable before the move, so an interrupted move stays restorable.
         Append(new { e = "PREPARED", id = planId, undo = undoId, path = link.Path, sha256 = link.Sha256, backup });
-        var pins = CleanerFileSafety.PinAncestors(link.Path, 3u);
+        var pins = CleanerFileSafety.PinAncestors(link.Path);
         try
         {
-            pins.AddRange(CleanerFileSafety.PinAncestors(backup, 3u));
+            pins.AddRange(CleanerFileSafety.PinAncestors(backup));
             ShieldStorageLocations.WriteVerifiedText(undoPath, JsonSerializer.Serialize(new StartupUndo(undoId, link, backup, link.Sha256)));
             File.Move(link.Path, backup, false);
             // A move across volumes that cannot delete its source still succeeds.
@@ -134,10 +134,10 @@ public sealed class StartupLinkManager
     {
         var undo = LoadUndo(undoId);
         var target = undo.Original.Path;
-        var pins = CleanerFileSafety.PinAncestors(target, 3u);
+        var pins = CleanerFileSafety.PinAncestors(target);
         try
         {
-            pins.AddRange(CleanerFileSafety.PinAncestors(undo.Backup, 3u));
+            pins.AddRange(CleanerFileSafety.PinAncestors(undo.Backup));
             if (File.Exists(target)) throw new IOException("Un raccourci existe déjà à cet emplacement : aucun écrasement.");
             var bytes = ReadFile(undo.Backup).Bytes;
             if (Hash(bytes) != undo.Hash) throw new IOException("Sauvegarde modifiée : restauration refusée.");
@@ -181,7 +181,7 @@ public sealed class StartupLinkManager
 
     private static (FileStamp Stamp, byte[] Bytes) ReadFile(string path)
     {
-        var pins = CleanerFileSafety.PinAncestors(path, 3u);
+        var pins = CleanerFileSafety.PinAncestors(path);
         try
         {
             using var stream = CleanerFileSafety.OpenJournalRead(path);
@@ -200,7 +200,7 @@ public sealed class StartupLinkManager
     private void Append(object entry)
     {
         CleanerFileSafety.CreateOwnedDirectory(Path.GetDirectoryName(journal));
-        var pins = CleanerFileSafety.PinAncestors(journal, 3u);
+        var pins = CleanerFileSafety.PinAncestors(journal);
         try
         {
             using var stream = CleanerFileSafety.OpenJournal(journal);

@@ -38,9 +38,9 @@ public static class StorageActionPreparation {
                 if (StorageFolderAnalyzer.Protected(choice.Path) || StorageFolderAnalyzer.Protected(kept.Path) || !CleanerFileSafety.Under(choice.Path, report.Root) || !CleanerFileSafety.Under(kept.Path, report.Root)) throw new IOException("Copie protégée.");
                 // These handles stay open through the comparison and are disposed in finally, even
                 // when a check throws.
-                var safeParents = CleanerFileSafety.PinAncestors(choice.Path, 3u); List<SafeFileHandle>? safeKeptParents = null;
+                var safeParents = CleanerFileSafety.PinAncestors(choice.Path); List<SafeFileHandle>? safeKeptParents = null;
                 try {
-                    safeKeptParents = CleanerFileSafety.PinAncestors(kept.Path, 3u);
+                    safeKeptParents = CleanerFileSafety.PinAncestors(kept.Path);
                     using var selectedStream = CleanerFileSafety.OpenJournalRead(choice.Path); using var keptStream = CleanerFileSafety.OpenJournalRead(kept.Path);
                     if (CleanerFileSafety.InspectHandle(selectedStream.SafeFileHandle) != choice.Identity || CleanerFileSafety.InspectHandle(keptStream.SafeFileHandle) != kept.Identity) throw new IOException("Copie modifiée depuis l'analyse.");
                     using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);

@@ -70,7 +70,7 @@ public static class StorageFolderAnalyzer
             {
                 // Ancestor handles stay pinned while this folder is listed and are always released
                 // in finally.
-                pinned = CleanerFileSafety.PinAncestors(Path.Combine(node.Path, "__probe__"), 3u);
+                pinned = CleanerFileSafety.PinAncestors(Path.Combine(node.Path, "__probe__"));
                 foreach (var item in Directory.EnumerateFileSystemEntries(node.Path))
                 {
                     // The counter rises before the test, so entry 50,001 stops the walk. Clearing
@@ -234,7 +234,7 @@ public static class StorageFolderAnalyzer
 
         string Digest(Entry entry)
         {
-            var pinned = CleanerFileSafety.PinAncestors(entry.Path, 3u);
+            var pinned = CleanerFileSafety.PinAncestors(entry.Path);
             try
             {
                 using var stream = CleanerFileSafety.OpenJournalRead(entry.Path);
@@ -275,11 +275,11 @@ public static class StorageFolderAnalyzer
             {
                 return false;
             }
-            var pinnedFirst = CleanerFileSafety.PinAncestors(first.Path, 3u);
+            var pinnedFirst = CleanerFileSafety.PinAncestors(first.Path);
             List<Microsoft.Win32.SafeHandles.SafeFileHandle>? pinnedSecond = null;
             try
             {
-                pinnedSecond = CleanerFileSafety.PinAncestors(second.Path, 3u);
+                pinnedSecond = CleanerFileSafety.PinAncestors(second.Path);
                 using var one = CleanerFileSafety.OpenJournalRead(first.Path);
                 using var two = CleanerFileSafety.OpenJournalRead(second.Path);
                 Verify(one, first); Verify(two, second);
@@ -362,8 +362,8 @@ public static class StorageFolderAnalyzer
     {
         // Inside the test area, the fixed-tree checks and the TRINITY name checks are lifted. The
         // name and extension rules still apply.
-        var test = CleanerFileSafety.Under(path, "D:\\SAUVEGARDE\\FENLATRA\\.data\\cleaner-tests");
-        if (!test && (CleanerFileSafety.Same(path, "D:\\SAUVEGARDE\\FENLATRA") || CleanerFileSafety.Under(path, "D:\\SAUVEGARDE\\FENLATRA") || CleanerFileSafety.Same(path, @"C:\PulseOptimizer") || CleanerFileSafety.Under(path, @"C:\PulseOptimizer")))
+        var test = CleanerFileSafety.Under(path, CleanerPilotReceipt.FixtureRoot);
+        if (!test && (CleanerFileSafety.Same(path, ShieldStorageLocations.DevelopmentProject) || CleanerFileSafety.Under(path, ShieldStorageLocations.DevelopmentProject) || CleanerFileSafety.Same(path, @"C:\PulseOptimizer") || CleanerFileSafety.Under(path, @"C:\PulseOptimizer")))
         {
             return true;
         }

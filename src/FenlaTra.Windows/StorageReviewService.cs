@@ -60,8 +60,8 @@ public sealed class StorageReviewService
                     // restorable.
                     Save(new(proposal.Id, prepared.Root, prepared.ReviewRoot, [.. listed, entry]));
                     Directory.CreateDirectory(Path.GetDirectoryName(prepared.Target)!);
-                    var pins = CleanerFileSafety.PinAncestors(copy.SelectedPath, 3u);
-                    try { pins.AddRange(CleanerFileSafety.PinAncestors(prepared.Target, 3u)); moving = true; File.Move(copy.SelectedPath, prepared.Target, false); }
+                    var pins = CleanerFileSafety.PinAncestors(copy.SelectedPath);
+                    try { pins.AddRange(CleanerFileSafety.PinAncestors(prepared.Target)); moving = true; File.Move(copy.SelectedPath, prepared.Target, false); }
                     finally { foreach (var pin in pins) pin.Dispose(); }
                     // A same-volume move keeps the file object, so anything else was swapped in.
                     if (!SameObject(CleanerFileSafety.Inspect(prepared.Target), copy.SelectedIdentity))
@@ -113,8 +113,8 @@ public sealed class StorageReviewService
                     if (Path.Exists(copy.Original)) throw new IOException("Original présent : aucun écrasement.");
                     // A rename changes the path and change time, not the file object or its content.
                     Verify(copy.Review, x => SameObject(x, copy.Identity), copy.Sha256);
-                    var pins = CleanerFileSafety.PinAncestors(copy.Original, 3u);
-                    try { pins.AddRange(CleanerFileSafety.PinAncestors(copy.Review, 3u)); File.Move(copy.Review, copy.Original, false); }
+                    var pins = CleanerFileSafety.PinAncestors(copy.Original);
+                    try { pins.AddRange(CleanerFileSafety.PinAncestors(copy.Review)); File.Move(copy.Review, copy.Original, false); }
                     finally { foreach (var pin in pins) pin.Dispose(); }
                     if (!SameObject(CleanerFileSafety.Inspect(copy.Original), copy.Identity)) throw new IOException("Copie restaurée non confirmée.");
                     restored++; details.Add($"RESTAURÉE · {copy.Review} → {copy.Original}");
@@ -156,7 +156,7 @@ public sealed class StorageReviewService
 
     private static void Verify(string path, Func<FileStamp, bool> expected, string? sha256)
     {
-        var pins = CleanerFileSafety.PinAncestors(path, 3u);
+        var pins = CleanerFileSafety.PinAncestors(path);
         try
         {
             using var stream = CleanerFileSafety.OpenJournalRead(path);
