@@ -22,9 +22,7 @@ public partial class App : Application
             // or permission failure ends in the catch below with code 1 and no dialog.
             if (e.Args.AsSpan().SequenceEqual(["--installation-check"]))
             {
-                var root = ApplicationPaths.ResolveRoot();
-                var dataRoot = ApplicationPaths.ResolveDataRoot(root, e.Args);
-                ShieldStorageLocations.Configure(dataRoot);
+                ShieldStorageLocations.Configure(ApplicationPaths.ResolveDataRoot(ApplicationPaths.ResolveRoot(), e.Args));
                 var executable = Path.Combine(AppContext.BaseDirectory, "FenlaTra.exe");
                 ShieldStorageLocations.WriteVerifiedText(
                     Path.Combine(ShieldStorageLocations.DataRoot, "installation-health.json"),

@@ -86,7 +86,7 @@ public sealed class CleanerViewModel:Observable{
     /// A null size reads as unconfirmed rather than zero. Negative values are clamped before the
     /// ulong cast, because -1 cast directly would become 18446744073709551615 bytes.
     /// </summary>
-    public static string Size(long? bytes){long value=bytes is null?0:bytes.Value;return bytes is null?"Taille non confirmée":MetricMath.Size((ulong)Math.Max(value,0));}
+    public static string Size(long? bytes){return bytes is null?"Taille non confirmée":MetricMath.Size((ulong)Math.Max(bytes.Value,0));}
     /// <summary>
     /// Changed(null) refreshes every binding, because busy gates several Can* properties.
     /// </summary>

@@ -54,7 +54,7 @@ public partial class MainWindow : Window
     }
     private async void PerformanceReadClick(object sender,RoutedEventArgs e){await viewModel.RefreshPerformanceAsync();}
     private void StoragePrepareClick(object sender,RoutedEventArgs e)
-    {var window=new StoragePreparationWindow(viewModel.Cleaner?.StorageReport){Owner=this};window.ShowDialog();}
+    {new StoragePreparationWindow(viewModel.Cleaner?.StorageReport){Owner=this}.ShowDialog();}
     private async void StorageFolderClick(object sender,RoutedEventArgs e)
     {
         // Folder analysis is ignored while either the view model or the cleaner is busy.
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         catch(Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {MessageBox.Show(this,LocalText.Get("HubUnavailable"),"FENLATRA");}
     }
-    private void LocalUpdateClick(object s,RoutedEventArgs e){var w=new LocalUpdateWindow{Owner=this};w.ShowDialog();}
+    private void LocalUpdateClick(object s,RoutedEventArgs e){new LocalUpdateWindow{Owner=this}.ShowDialog();}
     private async void SettingsClick(object sender,RoutedEventArgs e){await viewModel.SaveSettingsAsync();}
     private async void CloseSafely(object? sender,CancelEventArgs e)
     {

@@ -25,8 +25,7 @@ public partial class MaintenancePanel : UserControl
             // instead of this dialog.
             if (!VM.IsControlled)
             {
-                var real = new RealMaintenanceWindow(VM) { Owner = Window.GetWindow(this) };
-                real.ShowDialog();
+                new RealMaintenanceWindow(VM) { Owner = Window.GetWindow(this) }.ShowDialog();
                 return;
             }
             // Only selected, available actions whose id starts with "fixture-" (ordinal

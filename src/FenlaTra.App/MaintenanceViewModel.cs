@@ -86,7 +86,7 @@ public sealed class MaintenanceViewModel : Observable
         ? $"{cleanerResult.Items.Count(x => x.CanDelete):N0}"
         : "—";
     public string Recoverable => Result?.Cleaner is { } cleanerResult
-        ? CleanerViewModel.Size(cleanerResult.Items.Where(x => x.CanDelete).Sum(x => (long?)x.Bytes ?? 0))
+        ? CleanerViewModel.Size(cleanerResult.Items.Where(x => x.CanDelete).Sum(x => x.Bytes ?? 0))
         : "Non confirmé";
     public string ZeroExplanation => Result?.Cleaner is { } empty
         ? empty.Items.Any(x => x.CanDelete)

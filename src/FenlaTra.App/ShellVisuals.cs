@@ -140,8 +140,7 @@ public sealed class ScanOrbit : AnalysisMotion
             // A leftover fade would mask the local .20 opacity set below.
             ring.BeginAnimation(OpacityProperty, null);
         }
-        var tone = ColorFor(Phase);
-        ring.Stroke = halo.Stroke = sweep.Stroke = tone;
+        ring.Stroke = halo.Stroke = sweep.Stroke = ColorFor(Phase);
         sweep.Visibility = IsRunning ? Visibility.Visible : Visibility.Hidden;
         ring.Opacity = IsRunning ? .20 : .85;
         bool shouldMove = IsRunning && allowed;

@@ -51,7 +51,7 @@ public sealed partial class CleanerEngine : ICleanerEngine
         // discovered profile on cache path, profile path and browser. A custom profile with no
         // such match stays informative.
         foreach (var profile in profiles) items.Add(new(CleanerCategory.BrowserCache, "Cache " + profile.Browser, profile.Display, profile.CachePath, BrowserGuidance.IsGuidableProfile(profile) && discovered.Any(x => CleanerFileSafety.Same(x.CachePath, profile.CachePath) && CleanerFileSafety.Same(x.ProfilePath, profile.ProfilePath) && x.Browser == profile.Browser), "BrowserCache"));
-        items.Add(new(CleanerCategory.ApplicationCache, "Cache shaders Windows", "", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) is { } shaderBase ? Path.Combine(shaderBase, "D3DSCache") : "", true, "ShaderCache"));
+        items.Add(new(CleanerCategory.ApplicationCache, "Cache shaders Windows", "", Path.Combine(local, "D3DSCache"), true, "ShaderCache"));
         return new CleanerEngine(items, data, false) { browserProfiles = profiles };
     }
     public static CleanerEngine ForIsolatedTests(string fixtureDirectory, Action? afterPrepared = null)

@@ -177,8 +177,7 @@ public static class StorageFolderAnalyzer
             }
             try
             {
-                var digest = Digest(candidate);
-                var key = (candidate.Stamp.Length, digest);
+                var key = (candidate.Stamp.Length, Digest(candidate));
                 if (!duplicateGroups.TryGetValue(key, out var group)) duplicateGroups[key] = group = new();
                 group.Add(candidate);
             }
