@@ -12,10 +12,10 @@ internal static class ApplicationPaths
     {
         // BaseDirectory ends with a separator. Trimming it lets the exact comparisons below match
         // folder paths written without one.
-        var exe = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\');
-        if (exe.StartsWith(ShieldStorageLocations.DevelopmentProject + @"\", StringComparison.OrdinalIgnoreCase))
+        var appDirectory = Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\');
+        if (appDirectory.StartsWith(ShieldStorageLocations.DevelopmentProject + @"\", StringComparison.OrdinalIgnoreCase))
         {
-            for (var d = new DirectoryInfo(exe); d != null; d = d.Parent)
+            for (var d = new DirectoryInfo(appDirectory); d != null; d = d.Parent)
                 if (d.FullName.Equals(ShieldStorageLocations.DevelopmentProject, StringComparison.OrdinalIgnoreCase)
                     && File.Exists(Path.Combine(d.FullName, "global.json")))
                     return d.FullName;
@@ -24,20 +24,20 @@ internal static class ApplicationPaths
         var installRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "FENLATRA");
         // Outside the development tree, only the exact per-user install folder or a disposable
         // install path is accepted.
-        if (!exe.Equals(installRoot, StringComparison.OrdinalIgnoreCase)
-            && !ShieldStorageLocations.IsDisposableInstallPath(exe))
+        if (!appDirectory.Equals(installRoot, StringComparison.OrdinalIgnoreCase)
+            && !ShieldStorageLocations.IsDisposableInstallPath(appDirectory))
             throw new IOException("Installation utilisateur non reconnue.");
         // Reads at most 8 MiB (8 * 1024 * 1024 = 8,388,608 bytes). A malformed receipt or a missing
         // property throws IOException instead of passing the check.
         try
         {
-            using var receipt = JsonDocument.Parse(ShieldStorageLocations.ReadVerifiedText(Path.Combine(exe, ".fenlatra-installation"), 8 * 1024 * 1024));
+            using var receipt = JsonDocument.Parse(ShieldStorageLocations.ReadVerifiedText(Path.Combine(appDirectory, ".fenlatra-installation"), 8 * 1024 * 1024));
             if (receipt.RootElement.GetProperty("product_code").GetString() != "FENLATRA"
                 || receipt.RootElement.GetProperty("schema").GetInt32() != 1)
                 throw new IOException("Reçu d’installation invalide.");
         }
         catch (Exception e) when (e is JsonException or KeyNotFoundException or FormatException) { throw new IOException("Reçu d’installation invalide.", e); }
-        return exe;
+        return appDirectory;
     }
     internal static string ResolveDataRoot(string root, string[] args)
     {

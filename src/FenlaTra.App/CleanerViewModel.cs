@@ -13,12 +13,12 @@ using FenlaTra.Windows;
 namespace FenlaTra.App;
 
 public sealed class CleanerViewModel:Observable{
-    ICleanerEngine gu; CleanerScan? scan; BrowserProfileInfo? selectedBrowserProfile; readonly List<BrowserProfileInfo> customProfiles=new();CancellationTokenSource? operation; Task? currentTask; bool busy,detailsVisible,historyVisible,selectingBatch;int selectedCount,eligibleCount;long selectedBytes,eligibleBytes,observedBytes;ApprovedPilotReceipt receipt;string status="Aucune analyse · lancement manuel",error="",filter="Tous les profils",resultText="Aucune suppression exécutée.";
+    ICleanerEngine engine; CleanerScan? scan; BrowserProfileInfo? selectedBrowserProfile; readonly List<BrowserProfileInfo> customProfiles=new();CancellationTokenSource? operation; Task? currentTask; bool busy,detailsVisible,historyVisible,selectingBatch;int selectedCount,eligibleCount;long selectedBytes,eligibleBytes,observedBytes;ApprovedPilotReceipt receipt;string status="Aucune analyse · lancement manuel",error="",filter="Tous les profils",resultText="Aucune suppression exécutée.";
     /// <summary>
     /// Only development installs load the validated pilot receipt. Other installs get an empty
     /// placeholder.
     /// </summary>
-    public CleanerViewModel(ICleanerEngine engine){gu=engine;receipt=ShieldStorageLocations.IsDevelopment?CleanerPilotReceipt.ReadValidated():new("NotApplicable","Historique utilisateur conservé localement. Aucun pilote de développement chargé dans cette installation.",Array.Empty<CleanerHistoryEntry>());Categories=new();Files=new CleanerRows<CleanerFileRow>();VisibleFiles=new CleanerRows<CleanerFileRow>();Profiles=new(){"Tous les profils"};History=new CleanerRows<CleanerHistoryEntry>();Exclusions=new CleanerRows<CleanerExclusionRow>();SpaceItems=new();RecycleItems=new();BrowserProfileChoices=new();Results=new();
+    public CleanerViewModel(ICleanerEngine engine){this.engine=engine;receipt=ShieldStorageLocations.IsDevelopment?CleanerPilotReceipt.ReadValidated():new("NotApplicable","Historique utilisateur conservé localement. Aucun pilote de développement chargé dans cette installation.",Array.Empty<CleanerHistoryEntry>());Categories=new();Files=new CleanerRows<CleanerFileRow>();VisibleFiles=new CleanerRows<CleanerFileRow>();Profiles=new(){"Tous les profils"};History=new CleanerRows<CleanerHistoryEntry>();Exclusions=new CleanerRows<CleanerExclusionRow>();SpaceItems=new();RecycleItems=new();BrowserProfileChoices=new();Results=new();
         LargeSummary="Choisissez un dossier précis. Lecture seule, aucun effacement. Les volumes les plus remplis figurent dans HEALTH.";RecycleSummary="Non analysée. Sélection Shell séparée sur C:, avec confirmation spécifique ; aucun vidage global.";}
     public ObservableCollection<CleanerCategoryRow>Categories{get;} public ObservableCollection<CleanerFileRow>Files{get;} public ObservableCollection<CleanerFileRow>VisibleFiles{get;}
     public ObservableCollection<string>Profiles{get;} public ObservableCollection<CleanerHistoryEntry>History{get;}
@@ -43,9 +43,9 @@ public sealed class CleanerViewModel:Observable{
     public string AccessSummary=>scan is null?"Accès non testés":$"{scan.Categories.Sum(x=>x.Inaccessible):N0} accès indisponibles · {eligibleCount:N0} candidats confirmés";
     public FirstPilotProposal? Pilot{get; private set;}
     public string PilotSummary{get{var p=Pilot;return p is null?"Aucun pilote activé. Préparez une proposition sans création sur C:.":$"{p.Root}\n{string.Join("\n",p.Files.Select(x=>$"{x.Name} · {x.Bytes} octets"))}\n{p.Detail}";}}
-    internal Task WhenIdle=>currentTask??Task.CompletedTask;internal ICleanerEngine Engine=>gu;
+    internal Task WhenIdle=>currentTask??Task.CompletedTask;internal ICleanerEngine Engine=>engine;
     public CleanerScan? Scan=>scan; public bool IsBusy=>busy; public bool CanAnalyze=>!busy; public bool CanPreview=>!busy&&selectedCount>0;
-    public bool ExecutionAvailable=>gu.ScopedExecutionAvailable;
+    public bool ExecutionAvailable=>engine.ScopedExecutionAvailable;
     public string ExecutionNotice=>ExecutionNoticeCore;
     string ExecutionNoticeCore=>ExecutionAvailable?"MANIFESTE EXACT · sélection et confirmation séparée obligatoires. Aucune autorisation générale.":"Nettoyage indisponible dans cette session.";
     public CleanerTrialStatus TrialStatus=>trialStatus;
@@ -96,7 +96,7 @@ public sealed class CleanerViewModel:Observable{
     /// SelectionChanged. scan is nulled before the await so the summaries read as not analysed
     /// while the scan runs.
     /// </summary>
-    public Task AnalyzeAsync()=>Start(async token=>{error="";SetState("Analyse en cours…",true);foreach(CleanerFileRow row in Files)row.PropertyChanged-=SelectionChanged;Files.Clear();VisibleFiles.Clear();Exclusions.Clear();Categories.Clear();Profiles.Clear();Profiles.Add("Tous les profils");scan=null;selectedCount=eligibleCount=0;selectedBytes=eligibleBytes=observedBytes=0;var progress=new Progress<CleanerProgress>(p=>{status=$"{p.Activity} · {p.Examined:N0} entrées";Changed(nameof(Status));});scan=await gu.ScanAsync(progress,token);AdoptScan(scan);});
+    public Task AnalyzeAsync()=>Start(async token=>{error="";SetState("Analyse en cours…",true);foreach(CleanerFileRow row in Files)row.PropertyChanged-=SelectionChanged;Files.Clear();VisibleFiles.Clear();Exclusions.Clear();Categories.Clear();Profiles.Clear();Profiles.Add("Tous les profils");scan=null;selectedCount=eligibleCount=0;selectedBytes=eligibleBytes=observedBytes=0;var progress=new Progress<CleanerProgress>(p=>{status=$"{p.Activity} · {p.Examined:N0} entrées";Changed(nameof(Status));});scan=await engine.ScanAsync(progress,token);AdoptScan(scan);});
     /// <summary>
     /// AdoptScan is public and can be called without AnalyzeAsync, so it repeats the detach and
     /// clear steps itself.
@@ -141,14 +141,14 @@ public sealed class CleanerViewModel:Observable{
     /// This uses Files, not VisibleFiles, so selected rows hidden by the profile filter are still
     /// part of the plan.
     /// </summary>
-    public CleanerPlan PrepareSelection(){if(busy||scan is null)throw new InvalidOperationException("Analyse terminée requise.");return gu.Prepare(scan.Id,Files.Where(x=>x.Selected).Select(x=>x.Item.Id).ToArray());}
+    public CleanerPlan PrepareSelection(){if(busy||scan is null)throw new InvalidOperationException("Analyse terminée requise.");return engine.Prepare(scan.Id,Files.Where(x=>x.Selected).Select(x=>x.Item.Id).ToArray());}
     /// <summary>
     /// This flag makes Run refresh the trial status afterwards. It also lets
     /// RefreshTrialExecutionDisplay take hub states during the run.
     /// </summary>
     public Task ExecuteAsync(CleanerPlan plan,bool consent,SelectedRecycleCleaner? recycleCleaner=null,RecycleSelection? recycle=null,bool recycleConsent=false)=>Start(async token=>{trialExecution=true;
         SetState("Revalidation et nettoyage de la sélection confirmée…",true);
-        TrialCleaningResult outcome=await HubFreeTrial.ExecuteAsync(gu,plan,consent,new Progress<int>(count=>{status=$"Traitement {count:N0}/{plan.Items.Count:N0}";Changed(nameof(Status));}),token,recycleCleaner,recycle,recycleConsent);
+        TrialCleaningResult outcome=await HubFreeTrial.ExecuteAsync(engine,plan,consent,new Progress<int>(count=>{status=$"Traitement {count:N0}/{plan.Items.Count:N0}";Changed(nameof(Status));}),token,recycleCleaner,recycle,recycleConsent);
         // A PAID status is kept as it is. Otherwise the status is rebuilt from the hub display
         // state written by the execution.
         trialStatus=outcome.TrialState=="PAID"?trialStatus:CleanerTrialStatus.From(HubFreeTrial.ReadDisplayState(),null,null);Changed(nameof(TrialStatus));
@@ -209,7 +209,7 @@ public sealed class CleanerViewModel:Observable{
             receipt=ShieldStorageLocations.IsDevelopment?CleanerPilotReceipt.ReadValidated():new("NotApplicable","Historique de cette installation utilisateur.",Array.Empty<CleanerHistoryEntry>());
             // Pilot receipt entries are merged only for a CleanerEngine whose isolated execution
             // is off. The merged history keeps the 100 newest entries.
-            var local=gu.ReadHistory();var approved=gu is CleanerEngine live&&!live.IsolatedExecutionEnabled?receipt.Entries:Array.Empty<CleanerHistoryEntry>();var rows=local.Concat(approved).OrderByDescending(x=>x.At).Take(100);((CleanerRows<CleanerHistoryEntry>)History).Replace(rows);Changed(nameof(ApprovedPilotSummary));
+            var local=engine.ReadHistory();var approved=engine is CleanerEngine live&&!live.IsolatedExecutionEnabled?receipt.Entries:Array.Empty<CleanerHistoryEntry>();var rows=local.Concat(approved).OrderByDescending(x=>x.At).Take(100);((CleanerRows<CleanerHistoryEntry>)History).Replace(rows);Changed(nameof(ApprovedPilotSummary));
         }
         catch(Exception caught) when(caught is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
@@ -225,18 +225,18 @@ public sealed class CleanerViewModel:Observable{
     }
     public void RecordGuide(BrowserGuide guide)
     {
-        try{if(gu is CleanerEngine live)live.RecordExternalGuide(guide);ReloadHistory();}
+        try{if(engine is CleanerEngine live)live.RecordExternalGuide(guide);ReloadHistory();}
         catch(Exception caught) when(caught is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {ReportError("Guidage ouvert, journal indisponible : "+caught.Message);}
     }
     public async Task RegisterProfileAsync(string browser,string path)
     {
         // Refused while busy or under isolated execution.
-        if(busy||gu is CleanerEngine{IsolatedExecutionEnabled:true})throw new InvalidOperationException("Ajout de profil réservé à l'analyse réelle en lecture seule.");
+        if(busy||engine is CleanerEngine{IsolatedExecutionEnabled:true})throw new InvalidOperationException("Ajout de profil réservé à l'analyse réelle en lecture seule.");
         customProfiles.Add(BrowserDiscovery.RegisterSelectedProfile(browser,path));
         // The engine is rebuilt with every custom profile registered so far, then a new scan runs
         // against it.
-        gu=CleanerEngine.ForLocalPC(Path.Combine(ShieldStorageLocations.DataRoot,"cleaner"),customProfiles);
+        engine=CleanerEngine.ForLocalPC(Path.Combine(ShieldStorageLocations.DataRoot,"cleaner"),customProfiles);
         await AnalyzeAsync();
     }
     public void PreparePilot(){Pilot=FirstPilotPlanner.Prepare();Changed(nameof(PilotSummary));}

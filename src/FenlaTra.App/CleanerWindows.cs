@@ -30,7 +30,7 @@ public partial class CleanerConfirmationWindow : Window
     {
         var window = new SelectedRecycleWindow(true) { Owner = this };
         // A cancelled dialog keeps the previous recycle selection.
-        if (window.ShowDialog() == true) SetRecycle(window.Service, window.ApprovedSelection);
+        if (window.ShowDialog() == true) SetRecycle(window.Cleaner, window.ApprovedSelection);
     }
     public CleanerConfirmationWindow(CleanerPlan plan, bool executable)
     {

@@ -19,7 +19,7 @@ internal sealed class CookieCompanionWindow : Window
         Background = (System.Windows.Media.Brush)Application.Current.FindResource("Background");
         Foreground = (System.Windows.Media.Brush)Application.Current.FindResource("Text");
 
-        var folder = ShieldStorageLocationsPath();
+        var folder = BrowserConnectorFolder();
         var panel = new StackPanel { Margin = new Thickness(24) };
         panel.Children.Add(new TextBlock { Text = LocalText.Display("Cookies · sélection dans le navigateur"), FontSize = 24 });
         panel.Children.Add(new TextBlock
@@ -69,6 +69,6 @@ internal sealed class CookieCompanionWindow : Window
     /// In development the folder sits under a fixed drive path. Otherwise it sits next to the
     /// application binaries.
     /// </summary>
-    private static string ShieldStorageLocationsPath() =>
+    private static string BrowserConnectorFolder() =>
         Path.Combine(ShieldStorageLocations.IsDevelopment ? ShieldStorageLocations.DevelopmentProject : AppContext.BaseDirectory, "browser-connector");
 }

@@ -237,22 +237,22 @@ public sealed class MainViewModel : Observable
     private void UpdateMetrics()
     {
         // Precondition: diagnostics has been assigned, because callers set it just before calling.
-        var snapshot = diagnostics!; var next = new List<MetricTile>(); var storage = new List<MetricTile>();
+        var snapshot = diagnostics!; var next = new List<MetricTile>(); var volumeTiles = new List<MetricTile>();
         next.Add(new("CPU · SYSTÈME GLOBAL", snapshot.Cpu.Value is { } c ? $"{c.UsedPercent:0.0} %" : "—", snapshot.Cpu.Value is { } cpu ? $"{cpu.LogicalProcessors} processeurs logiques · intervalle {cpu.SampleMilliseconds / 1000d:0.0} s" : snapshot.Cpu.Detail ?? "Mesure indisponible", snapshot.Cpu.Value?.UsedPercent, snapshot.Cpu.State, snapshot.Cpu.MeasuredAt, snapshot.Cpu.Source, TimeSpan.FromSeconds(15)));
         next.Add(new("MÉMOIRE PHYSIQUE", snapshot.Memory.Value is { } m ? $"{m.UsedPercent:0.0} %" : "—", snapshot.Memory.Value is { } mem ? $"{MetricMath.Size(mem.UsedBytes)} utilisés sur {MetricMath.Size(mem.TotalBytes)}" : snapshot.Memory.Detail ?? "Mesure indisponible", snapshot.Memory.Value?.UsedPercent, snapshot.Memory.State, snapshot.Memory.MeasuredAt, snapshot.Memory.Source, TimeSpan.FromSeconds(15)));
         // Case-insensitive match of the Windows folder's root, for example "C:\", against each
         // volume root.
         var systemRoot = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
         var systemVolume = snapshot.Volumes.Value?.FirstOrDefault(v => string.Equals(v.Root, systemRoot, StringComparison.OrdinalIgnoreCase));
-        storage.Add(new("ESPACE LIBRE · SYSTÈME", systemVolume is { State: Availability.Available } sv ? MetricMath.Size((ulong)sv.FreeBytes) : "—", systemVolume is { State: Availability.Available } current ? $"{current.Root} · capacité {MetricMath.Size((ulong)current.TotalBytes)} · {current.UsedPercent:0.0} % occupés" : "Volume système non lisible", systemVolume?.UsedPercent, systemVolume?.State ?? Availability.Unavailable, snapshot.Volumes.MeasuredAt, snapshot.Volumes.Source, TimeSpan.FromSeconds(20)));
+        volumeTiles.Add(new("ESPACE LIBRE · SYSTÈME", systemVolume is { State: Availability.Available } sv ? MetricMath.Size((ulong)sv.FreeBytes) : "—", systemVolume is { State: Availability.Available } current ? $"{current.Root} · capacité {MetricMath.Size((ulong)current.TotalBytes)} · {current.UsedPercent:0.0} % occupés" : "Volume système non lisible", systemVolume?.UsedPercent, systemVolume?.State ?? Availability.Unavailable, snapshot.Volumes.MeasuredAt, snapshot.Volumes.Source, TimeSpan.FromSeconds(20)));
         var currentVolumes = (snapshot.Volumes.Value ?? []).Select(x => x.Root).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Volumes seen before but missing from this reading keep their tile, marked unavailable,
         // instead of disappearing. Entries are never removed from knownVolumes. This must run
         // before the current volumes overwrite their entries below.
         foreach (var root in knownVolumes.Keys.ToArray()) if (!currentVolumes.Contains(root)) knownVolumes[root] = knownVolumes[root] with { State = Availability.Unavailable, Detail = "Volume précédemment observé, actuellement absent ou inaccessible ; capacité non affichée." };
         foreach (var volume in snapshot.Volumes.Value ?? []) knownVolumes[volume.Root] = volume;
-        foreach (var volume in knownVolumes.Values) storage.Add(new(volume.Root + (string.IsNullOrWhiteSpace(volume.Label) ? "" : " · " + volume.Label), "", volume.State == Availability.Available ? $"{MetricMath.Size((ulong)(volume.TotalBytes - volume.FreeBytes))} utilisés · {MetricMath.Size((ulong)volume.FreeBytes)} libres / {MetricMath.Size((ulong)volume.TotalBytes)} · {volume.UsedPercent:0.0} % occupés" : volume.Detail ?? "Volume indisponible", volume.UsedPercent, volume.State, snapshot.Volumes.MeasuredAt, snapshot.Volumes.Source, TimeSpan.FromSeconds(20)));
-        SynchronizeTiles(Metrics, next); SynchronizeTiles(Volumes, storage);
+        foreach (var volume in knownVolumes.Values) volumeTiles.Add(new(volume.Root + (string.IsNullOrWhiteSpace(volume.Label) ? "" : " · " + volume.Label), "", volume.State == Availability.Available ? $"{MetricMath.Size((ulong)(volume.TotalBytes - volume.FreeBytes))} utilisés · {MetricMath.Size((ulong)volume.FreeBytes)} libres / {MetricMath.Size((ulong)volume.TotalBytes)} · {volume.UsedPercent:0.0} % occupés" : volume.Detail ?? "Volume indisponible", volume.UsedPercent, volume.State, snapshot.Volumes.MeasuredAt, snapshot.Volumes.Source, TimeSpan.FromSeconds(20)));
+        SynchronizeTiles(Metrics, next); SynchronizeTiles(Volumes, volumeTiles);
     }
     /// <summary>
     /// Every batch of notifications also refreshes maintenance state, which reads IsBusy.

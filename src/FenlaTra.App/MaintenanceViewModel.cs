@@ -88,10 +88,10 @@ public sealed class MaintenanceViewModel : Observable
     public string Recoverable => Result?.Cleaner is { } cleanerResult
         ? CleanerViewModel.Size(cleanerResult.Items.Where(x => x.CanDelete).Sum(x => x.Bytes ?? 0))
         : "Non confirmé";
-    public string ZeroExplanation => Result?.Cleaner is { } empty
-        ? empty.Items.Any(x => x.CanDelete)
+    public string ZeroExplanation => Result?.Cleaner is { } cleanerResult
+        ? cleanerResult.Items.Any(x => x.CanDelete)
             ? "Candidats reconnus par le moteur ; sélection explicite et confirmation exacte requises."
-            : empty.Categories.Sum(x => x.Examined) <= 0
+            : cleanerResult.Categories.Sum(x => x.Examined) <= 0
                 ? "Aucun candidat confirmé dans les périmètres accessibles ; les zones absentes, exclues ou sans fichier compatible sont détaillées."
                 : "Des temporaires ou caches ont été observés, mais aucun fichier ne satisfait actuellement les critères de suppression sûre. Consultez les exclusions : provenance, rétention, accès et navigateur actif."
         : "Candidats non confirmés tant que CLEANER n’a pas retourné son inventaire.";
@@ -133,11 +133,11 @@ public sealed class MaintenanceViewModel : Observable
     private StartupLinkManager? startupManager;
     private RealMaintenancePlan? realPlan;
 
-    public MaintenanceViewModel(MaintenanceCoordinator coordinator, MainViewModel owner, string data)
+    public MaintenanceViewModel(MaintenanceCoordinator coordinator, MainViewModel owner, string dataDirectory)
     {
         this.coordinator = coordinator;
         this.owner = owner;
-        journal = Path.Combine(data, "maintenance-events.jsonl");
+        journal = Path.Combine(dataDirectory, "maintenance-events.jsonl");
         timer.Tick += Tick;
         if (owner.Cleaner is { } cleaner) cleaner.PropertyChanged += (_, _) => NotifyState();
         // Only the newest 100 journal lines are read, newest first. History shows all of them. The
@@ -318,9 +318,9 @@ public sealed class MaintenanceViewModel : Observable
     public void Complete(MaintenancePlan plan, bool consent, Func<string, bool> open)
     {
         if (stopped || IsBusy || Result is null) throw new InvalidOperationException("Diagnostic indisponible.");
-        var o = gate.Execute(Result, plan, consent, open);
-        final = $"{o.Cleaned} éléments nettoyés · espace récupéré non mesuré · {o.Optimized} optimisations\n{o.GuidesOpened} guidages ouverts · {o.Refused} refus · {o.Ignored} ignorés · {o.Errors.Count} erreurs\n{o.Detail}";
-        Append(new { kind = "bilan", plan.Id, outcome = o }); Changed(nameof(Final));
+        var outcome = gate.Execute(Result, plan, consent, open);
+        final = $"{outcome.Cleaned} éléments nettoyés · espace récupéré non mesuré · {outcome.Optimized} optimisations\n{outcome.GuidesOpened} guidages ouverts · {outcome.Refused} refus · {outcome.Ignored} ignorés · {outcome.Errors.Count} erreurs\n{outcome.Detail}";
+        Append(new { kind = "bilan", plan.Id, outcome }); Changed(nameof(Final));
     }
 
     private void Append(object item)
@@ -338,24 +338,24 @@ public sealed class MaintenanceViewModel : Observable
     {
         try
         {
-            using var j = JsonDocument.Parse(line);
-            var r = j.RootElement;
-            if (r.GetProperty("kind").GetString() == "diagnostic") return $"{r.GetProperty("At").GetDateTimeOffset().ToLocalTime():dd/MM HH:mm:ss} · Diagnostic {(r.GetProperty("Canceled").GetBoolean() ? "annulé" : "terminé")} · {r.GetProperty("Seconds").GetDouble():0.00} s";
-            if (r.GetProperty("kind").GetString() == "actions-reelles")
-                return $"Actions confirmées : {r.GetProperty("deleted")} fichiers · {r.GetProperty("optimized")} changements du démarrage · {r.GetProperty("failed")} échecs · {r.GetProperty("ignored")} ignorés.";
-            if (r.GetProperty("kind").GetString() == "actions-reelles-refus")
-                return "Action réelle interrompue : " + r.GetProperty("detail").GetString();
-            if (r.GetProperty("kind").GetString() == "actions-fixtures")
+            using var document = JsonDocument.Parse(line);
+            var root = document.RootElement;
+            if (root.GetProperty("kind").GetString() == "diagnostic") return $"{root.GetProperty("At").GetDateTimeOffset().ToLocalTime():dd/MM HH:mm:ss} · Diagnostic {(root.GetProperty("Canceled").GetBoolean() ? "annulé" : "terminé")} · {root.GetProperty("Seconds").GetDouble():0.00} s";
+            if (root.GetProperty("kind").GetString() == "actions-reelles")
+                return $"Actions confirmées : {root.GetProperty("deleted")} fichiers · {root.GetProperty("optimized")} changements du démarrage · {root.GetProperty("failed")} échecs · {root.GetProperty("ignored")} ignorés.";
+            if (root.GetProperty("kind").GetString() == "actions-reelles-refus")
+                return "Action réelle interrompue : " + root.GetProperty("detail").GetString();
+            if (root.GetProperty("kind").GetString() == "actions-fixtures")
             {
-                var result = r.GetProperty("result");
-                return $"{r.GetProperty("at").GetDateTimeOffset().ToLocalTime():dd/MM HH:mm:ss} · Actions factices : {result.GetProperty("Succeeded")} réussies · {result.GetProperty("Failed")} échecs · {result.GetProperty("Skipped")} ignorées.";
+                var result = root.GetProperty("result");
+                return $"{root.GetProperty("at").GetDateTimeOffset().ToLocalTime():dd/MM HH:mm:ss} · Actions factices : {result.GetProperty("Succeeded")} réussies · {result.GetProperty("Failed")} échecs · {result.GetProperty("Skipped")} ignorées.";
             }
-            if (r.GetProperty("kind").GetString() == "actions-fixtures-refus")
-                return "Action factice refusée : " + r.GetProperty("detail").GetString();
+            if (root.GetProperty("kind").GetString() == "actions-fixtures-refus")
+                return "Action factice refusée : " + root.GetProperty("detail").GetString();
             // Any kind not matched above is read as a gate outcome, as written by Complete
             // ("bilan"). A missing property falls into the "unreadable" branch rather than
             // throwing.
-            var outcome = r.GetProperty("outcome");
+            var outcome = root.GetProperty("outcome");
             return $"{outcome.GetProperty("At").GetDateTimeOffset().ToLocalTime():dd/MM HH:mm:ss} · {outcome.GetProperty("Cleaned")} nettoyés · {outcome.GetProperty("Optimized")} optimisations · {outcome.GetProperty("GuidesOpened")} guidages.";
         }
         catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException or FormatException) { return "Entrée illisible ; preuve conservée."; }
@@ -622,9 +622,9 @@ public sealed class MaintenanceViewModel : Observable
         var categories = ids.Where(x => x.StartsWith("fixture-cleaner-", StringComparison.Ordinal))
             .Select(x => (CleanerCategory)int.Parse(x["fixture-cleaner-".Length..])).ToArray();
         var files = cleaner.Items.Where(x => x.CanDelete && categories.Contains(x.Category)).Select(x => x.Id).ToArray();
-        var setting = ids.Where(x => x.StartsWith("fixture-startup-", StringComparison.Ordinal))
+        var startup = ids.Where(x => x.StartsWith("fixture-startup-", StringComparison.Ordinal))
             .Select(x => x["fixture-startup-".Length..]).ToArray();
-        return controlledSession.Prepare(cleaner.Id, files, setting);
+        return controlledSession.Prepare(cleaner.Id, files, startup);
     }
 
     public Task ExecuteControlledAsync(ControlledActionPlan plan, ActionConsents consent)

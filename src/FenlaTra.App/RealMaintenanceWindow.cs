@@ -73,7 +73,7 @@ public sealed class RealMaintenanceWindow : Window
             // A cancelled dialog keeps the earlier recycle selection; a new one withdraws the files
             // consent so it is given again for the changed list.
             if (window.ShowDialog() != true || window.ApprovedSelection is not { } approved) return;
-            recycleCleaner = window.Service; recycle = approved; files.IsChecked = false;
+            recycleCleaner = window.Cleaner; recycle = approved; files.IsChecked = false;
             recycleSummary.Text = string.Format(LocalText.Get("TrialRecycleSelected"), approved.Items.Count);
             Sync();
         };

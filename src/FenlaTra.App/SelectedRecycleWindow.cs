@@ -16,7 +16,7 @@ internal sealed class SelectedRecycleWindow:Window {
  new() {
   Content=LocalText.Display("Je confirme la suppression définitive des seuls éléments cochés"), IsChecked=false}; private readonly Button execute=new() {
    Content=LocalText.Display("SUPPRIMER CETTE SÉLECTION"), IsEnabled=false,Margin=new(0,16,0,0)};
- private readonly Dictionary<CheckBox,RecycleTarget>rows=new();private RecycleSelection? plan;private bool busy; internal RecycleSelection? ApprovedSelection{get;private set;} internal SelectedRecycleCleaner Service=>cleaner;
+ private readonly Dictionary<CheckBox,RecycleTarget>rows=new();private RecycleSelection? plan;private bool busy; internal RecycleSelection? ApprovedSelection{get;private set;} internal SelectedRecycleCleaner Cleaner=>cleaner;
  internal SelectedRecycleWindow(bool prepareOnly=false) {
   Title=LocalText.Display("TRINITY · sélection corbeille");Width=780;Height=600;
   WindowStartupLocation=WindowStartupLocation.CenterOwner;Background=(Application.Current.FindResource("Background") as System.Windows.Media.Brush)!;Foreground=(Application.Current.FindResource("Text") as System.Windows.Media.Brush)!;

@@ -32,7 +32,7 @@ public static class LocalText
     /// A French byte unit after a number and whitespace, so "12 Mio" becomes "12 MiB" with the
     /// whitespace kept.
     /// </summary>
-    private static readonly Regex LegacyUnits = new(@"(?<=\d)(\s+)(Kio|Mio|Gio|Tio|o)\b", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(20));
+    private static readonly Regex FrenchUnits = new(@"(?<=\d)(\s+)(Kio|Mio|Gio|Tio|o)\b", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(20));
     /// <summary>
     /// Maps French text to English. When two keys share the same French text the first wins, and a
     /// missing English value falls back to the French.
@@ -145,7 +145,7 @@ public static class LocalText
         // replacement cannot alter them before they are restored.
         var rendered = ProtectedPath.Replace(text, m => { paths.Add(m.Value); return "\uE000" + (paths.Count - 1) + "\uE001"; });
         foreach (var pair in Fragments.Value) rendered = rendered.Replace(pair.Key, pair.Value, StringComparison.Ordinal);
-        rendered = LegacyUnits.Replace(rendered, static m => m.Groups[1].Value + Unit(m.Groups[2].Value));
+        rendered = FrenchUnits.Replace(rendered, static m => m.Groups[1].Value + Unit(m.Groups[2].Value));
         for (var i = 0; i < paths.Count; i++) rendered = rendered.Replace("\uE000" + i + "\uE001", paths[i], StringComparison.Ordinal);
         return rendered;
     }

@@ -57,6 +57,6 @@ return latest=result.ToImmutableArray();
 /// while one is running throws at once instead of queuing. The token is only checked before the
 /// work starts.
 /// </summary>
-Task<T> Sta<T>(Func<T> operation,CancellationToken token){if(Interlocked.CompareExchange(ref running,1,0)!=0)throw new InvalidOperationException("Une opération Shell est en cours.");var task=new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);var worker=new Thread(()=>{try{token.ThrowIfCancellationRequested();task.SetResult(operation());}catch(Exception ex){task.SetException(ex);}finally{Interlocked.Exchange(ref running,0);}}){IsBackground=true,Name="TRINITY · sélection corbeille"};worker.SetApartmentState(ApartmentState.STA);worker.Start();return task.Task;}
+Task<T> Sta<T>(Func<T> operation,CancellationToken token){if(Interlocked.CompareExchange(ref running,1,0)!=0)throw new InvalidOperationException("Une opération Shell est en cours.");var completion=new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);var worker=new Thread(()=>{try{token.ThrowIfCancellationRequested();completion.SetResult(operation());}catch(Exception ex){completion.SetException(ex);}finally{Interlocked.Exchange(ref running,0);}}){IsBackground=true,Name="TRINITY · sélection corbeille"};worker.SetApartmentState(ApartmentState.STA);worker.Start();return completion.Task;}
 static void Release(object? o){if(o!=null&&Marshal.IsComObject(o))Marshal.ReleaseComObject(o);}
 }

@@ -18,15 +18,15 @@ internal static class ShellFileOperation
             Guid iid = typeof(IShellItem).GUID;
             Marshal.ThrowExceptionForHR(CreateItem(path, 0, ref iid, out item));
             // The created object must implement IFileOperation; this cast throws otherwise.
-            IFileOperation file = (IFileOperation)operation;
+            IFileOperation fileOperation = (IFileOperation)operation;
             // The fixed bits apply to every call; the 0x80000 bit is added only when recycle is
             // true.
-            file.SetOperationFlags((uint)(0x414 | (recycle ? 0x80000 : 0) | 0x100000));
-            file.DeleteItem(item, 0);
-            file.PerformOperations();
+            fileOperation.SetOperationFlags((uint)(0x414 | (recycle ? 0x80000 : 0) | 0x100000));
+            fileOperation.DeleteItem(item, 0);
+            fileOperation.PerformOperations();
             // PerformOperations can return normally even when the operation was cancelled, so the
             // aborted flag is turned into an exception.
-            file.GetAnyOperationsAborted(out bool aborted);
+            fileOperation.GetAnyOperationsAborted(out bool aborted);
             if (aborted) throw new IOException("Opération Shell interrompue.");
         }
         finally

@@ -24,17 +24,17 @@ public static class StorageActionPreparation {
         if (selected.Any(path => !groups.Any(g => g.Copies.Any(c => string.Equals(c.Path, path, StringComparison.OrdinalIgnoreCase))))) throw new InvalidOperationException("Copie hors résultat.");
         var pairs = new List<StorageCopyProposal>();
         long bytesRead = 0;
-        var operation = Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         foreach (var group in groups) {
-            var deletableCopies = group.Copies.Where(c => selected.Contains(c.Path, StringComparer.OrdinalIgnoreCase)).ToArray();
+            var selectedCopies = group.Copies.Where(c => selected.Contains(c.Path, StringComparer.OrdinalIgnoreCase)).ToArray();
             // The first unselected copy is kept. If every copy in a group is selected, the whole
             // preparation fails.
             var kept = group.Copies.FirstOrDefault(c => !selected.Contains(c.Path, StringComparer.OrdinalIgnoreCase)) ?? throw new InvalidOperationException("Conserver au moins une copie dans chaque groupe.");
-            foreach (var choice in deletableCopies) {
+            foreach (var choice in selectedCopies) {
                 // Each byte is counted twice because both files are read. The check runs before a
                 // copy is read: with 1 GiB already read, a 600 MB copy adds 1.2 GB and exceeds the
                 // 2 GiB cap. The 30-second limit is also checked only here, before each copy.
-                token.ThrowIfCancellationRequested(); if (operation.Elapsed.TotalSeconds > 30 || bytesRead + choice.Bytes * 2 > 2_147_483_648) throw new IOException("Préparation interrompue à sa limite ; aucun effacement.");
+                token.ThrowIfCancellationRequested(); if (watch.Elapsed.TotalSeconds > 30 || bytesRead + choice.Bytes * 2 > 2_147_483_648) throw new IOException("Préparation interrompue à sa limite ; aucun effacement.");
                 if (StorageFolderAnalyzer.Protected(choice.Path) || StorageFolderAnalyzer.Protected(kept.Path) || !CleanerFileSafety.Under(choice.Path, report.Root) || !CleanerFileSafety.Under(kept.Path, report.Root)) throw new IOException("Copie protégée.");
                 // These handles stay open through the comparison and are disposed in finally, even
                 // when a check throws.

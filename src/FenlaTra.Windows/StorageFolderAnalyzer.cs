@@ -54,7 +54,7 @@ public static class StorageFolderAnalyzer
         // exhaust the call stack.
         var stack = new Stack<(string Path, int Depth)>();
         stack.Push((full, 0));
-        int visited = 0, picker = 0, errors = 0;
+        int visited = 0, excluded = 0, errors = 0;
         bool complete = true;
         long totalBytes = 0;
         // Both buffers are allocated once and shared by Digest and SameBytes. SameBytes needs both
@@ -87,7 +87,7 @@ public static class StorageFolderAnalyzer
                         // leading outside the chosen tree or into loops.
                         if ((attrs & FileAttributes.ReparsePoint) != 0 || Protected(item))
                         {
-                            picker++; continue;
+                            excluded++; continue;
                         }
                         if ((attrs & FileAttributes.Directory) != 0)
                         {
@@ -95,7 +95,7 @@ public static class StorageFolderAnalyzer
                             // result is marked incomplete.
                             if (node.Depth >= 12)
                             {
-                                picker++; complete = false;
+                                excluded++; complete = false;
                             }
                             else stack.Push((item, node.Depth + 1));
                             continue;
@@ -105,7 +105,7 @@ public static class StorageFolderAnalyzer
                         // links are left out, so their bytes are not counted twice.
                         if (!CleanerFileSafety.Same(item, stamp.CanonicalPath) || stamp.Links != 1)
                         {
-                            picker++;
+                            excluded++;
                             continue;
                         }
                         entries.Add(new(item, stamp));
@@ -339,7 +339,7 @@ public static class StorageFolderAnalyzer
         // Cancellation that arrives after the walk also marks the report incomplete.
         return new LargeSpaceReport(DateTimeOffset.UtcNow, full, entries.Count, totalBytes, items,
             folderItems, errors, complete && !token.IsCancellationRequested, watch.Elapsed.TotalSeconds,
-            $"Lecture seule. {picker} chemins protégés/liés exclus. Limites 50 000 entrées, profondeur 12, 30 s ; empreintes ≤128 Mio/fichier et 2 Gio lus. Les copies peuvent être des sauvegardes. Aucun octet récupéré.")
+            $"Lecture seule. {excluded} chemins protégés/liés exclus. Limites 50 000 entrées, profondeur 12, 30 s ; empreintes ≤128 Mio/fichier et 2 Gio lus. Les copies peuvent être des sauvegardes. Aucun octet récupéré.")
         { Types = typeItems, Duplicates = duplicates, DuplicateCheckComplete = duplicateComplete && !token.IsCancellationRequested,
             ContentBytesRead = contentBytes };
     }
